@@ -1,0 +1,466 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using System.Xml.Linq;
+using TorveRia.Services;
+using WpfControl = System.Windows.Controls.Control;
+
+namespace TorveRia;
+
+/// <summary>
+/// Interactive rendering of the CDU / MCDU panel SVGs. Each decoded control is overlaid as a
+/// transparent, clickable region plus a highlight ring for feedback.
+/// </summary>
+public sealed class PanelView : UserControl
+{
+    private readonly Dictionary<string, Spot> _spots = new();
+    // Per-device transfer arrows (left/right encoder changes) — own Canvas so
+    // they can layer over the knobs and be removed independently.
+    private readonly Dictionary<string, (Canvas host, DispatcherTimer timer)> _arrows = new();
+    private readonly Canvas _arrowLayer;
+    private readonly TextBlock _roleText;
+    private readonly TextBlock _subText;
+    private readonly List<Rectangle> _keyFaces;
+    // Device chrome (outer panel + CDU screen), recoloured per theme.
+    private readonly Border _face, _bezel, _screen;
+    private readonly Polygon _gloss;
+    private readonly Path _fillPath, _artPath;
+    private readonly List<Ellipse> _discs;
+    private readonly List<Ellipse> _innerDiscs;
+    private readonly List<Ellipse> _screws;
+    private readonly List<TextBlock> _labels;
+    private readonly List<Polygon> _xferArrows;
+    private bool _light;
+    private string? _selectedId;
+
+    public event System.Action<PanelControl>? ControlClicked;
+
+    private static Brush Res(string key) => (Brush)System.Windows.Application.Current.Resources[key];
+
+    public void SetTheme(bool light)
+    {
+        _light = light;
+        if (light)
+        {
+            _face.Background = new LinearGradientBrush(Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0xEE, 0xF1, 0xF4), 90);
+            _fillPath.Fill = new SolidColorBrush(Color.FromRgb(0x24, 0x29, 0x2F));
+            _artPath.Stroke = new SolidColorBrush(Color.FromRgb(0x9A, 0xA4, 0xAE));
+            _artPath.Opacity = 0.9;
+            _bezel.Background = new LinearGradientBrush(Color.FromRgb(0xF4, 0xF6, 0xF8), Color.FromRgb(0xDF, 0xE4, 0xEA), 90);
+            _bezel.BorderBrush = new SolidColorBrush(Color.FromRgb(0xA7, 0xB1, 0xBC));
+            _screen.Background = new LinearGradientBrush(Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0xE9, 0xED, 0xF1), 90);
+            _gloss.Fill = new LinearGradientBrush(Color.FromArgb(0x12, 0x30, 0x30, 0x38), Color.FromArgb(0x00, 0x30, 0x30, 0x38), 90);
+            foreach (var d in _discs) { d.Fill = new SolidColorBrush(Color.FromRgb(0xE3, 0xE8, 0xED)); d.Stroke = new SolidColorBrush(Color.FromRgb(0xA7, 0xB1, 0xBC)); }
+            foreach (var d in _innerDiscs) { d.Fill = new SolidColorBrush(Color.FromRgb(0xED, 0xF0, 0xF3)); d.Stroke = new SolidColorBrush(Color.FromRgb(0xA7, 0xB1, 0xBC)); }
+            foreach (var k in _keyFaces)
+            {
+                k.Fill = new SolidColorBrush(Color.FromRgb(0xE7, 0xEB, 0xEF));
+                k.Stroke = new SolidColorBrush(Color.FromRgb(0xAC, 0xB6, 0xC0));
+            }
+            foreach (var l in _labels) l.Foreground = new SolidColorBrush(Color.FromRgb(0x1F, 0x23, 0x28));
+            foreach (var a in _xferArrows) a.Fill = new SolidColorBrush(Color.FromRgb(0x26, 0x26, 0x2B));
+            foreach (var sc in _screws) { sc.Fill = new SolidColorBrush(Color.FromRgb(0xD5, 0xDB, 0xE1)); sc.Stroke = new SolidColorBrush(Color.FromRgb(0xA7, 0xB1, 0xBC)); }
+        }
+        else
+        {
+            _face.Background = new LinearGradientBrush(Color.FromRgb(0x34, 0x34, 0x3A), Color.FromRgb(0x26, 0x27, 0x2C), 90);
+            _fillPath.Fill = new SolidColorBrush(Color.FromRgb(0xE7, 0xE2, 0xD7));
+            _artPath.Stroke = new SolidColorBrush(Color.FromRgb(0xCF, 0xCF, 0xC9));
+            _artPath.Opacity = 0.75;
+            _bezel.Background = new LinearGradientBrush(Color.FromRgb(0x3A, 0x3A, 0x40), Color.FromRgb(0x1E, 0x1E, 0x22), 90);
+            _bezel.BorderBrush = new SolidColorBrush(Color.FromRgb(0x7A, 0x7A, 0x82));
+            _screen.Background = new LinearGradientBrush(Color.FromRgb(0x0C, 0x0D, 0x10), Color.FromRgb(0x05, 0x05, 0x07), 90);
+            _gloss.Fill = new LinearGradientBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF), Color.FromArgb(0x04, 0xFF, 0xFF, 0xFF), 90);
+            foreach (var d in _discs) { d.Fill = new SolidColorBrush(Color.FromRgb(0x2E, 0x2E, 0x33)); d.Stroke = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x5E)); }
+            foreach (var d in _innerDiscs) { d.Fill = new SolidColorBrush(Color.FromRgb(0x3A, 0x3A, 0x41)); d.Stroke = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x5E)); }
+            foreach (var k in _keyFaces)
+            {
+                k.Fill = Brushes.Transparent;
+                k.Stroke = Brushes.Transparent;
+            }
+            foreach (var l in _labels) l.Foreground = new SolidColorBrush(Color.FromRgb(0xE7, 0xE2, 0xD7));
+            foreach (var a in _xferArrows) a.Fill = new SolidColorBrush(Color.FromRgb(0xE7, 0xE2, 0xD7));
+            foreach (var sc in _screws) { sc.Fill = new SolidColorBrush(Color.FromRgb(0x4A, 0x4A, 0x51)); sc.Stroke = new SolidColorBrush(Color.FromRgb(0x66, 0x66, 0x6E)); }
+        }
+        // Res reads the application resources on each call, so these pick up whatever brushes are
+        // current after the switch.
+        _roleText.Foreground = Res("AccentBrush");
+        _subText.Foreground = Res("MutedBrush");
+        // Ring fills depend on _light, so every spot is redrawn after a theme switch.
+        foreach (var s in _spots.Values) Refresh(s);
+    }
+
+    public void SetRole(string role) => _roleText.Text = role;
+
+    public void Select(string? controlId)
+    {
+        // The old spot is looked up before the id is overwritten, so it can be redrawn without its
+        // selection.
+        var prev = _selectedId is not null && _spots.TryGetValue(_selectedId, out var p) ? p : null;
+        _selectedId = controlId;
+        if (prev is not null) Refresh(prev);
+        if (controlId is not null && _spots.TryGetValue(controlId, out var now)) Refresh(now);
+    }
+
+    public void FlashDevice(PanelControl? control)
+    {
+        if (control is null || !_spots.TryGetValue(control.Id, out var spot)) return;
+        spot.Flashing = true;
+        Refresh(spot);
+        // The old timer is stopped before it is replaced, so its tick cannot clear a newer flash
+        // early. Repeated presses keep the spot lit for 220 ms after the last one.
+        spot.FlashTimer?.Stop();
+        spot.FlashTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(220) };
+        spot.FlashTimer.Tick += (_, _) =>
+        {
+            spot.FlashTimer?.Stop();
+            spot.Flashing = false;
+            Refresh(spot);
+        };
+        spot.FlashTimer.Start();
+    }
+
+    // The 'range' knob is ~12% smaller than the other knobs.
+    private static double KnobScale(PanelControl c) => c.Id == "RANGE" ? 0.88 : 1.0;
+
+    // Angles: 0=right, 90=down.
+    public void FlashEncoder(PanelControl? control, PanelDevice? device, int ev)
+    {
+        if (control is null) return;
+        // ev 0 and 1 take the first branch, and every other value takes the other. ev 1 and 3 mark
+        // encoder changes, so ev 4 or above draws a thin arc on the second branch.
+        var cw = ev <= 1;                       // encoder right = CW, left = CCW
+        var green = ev == 1 || ev == 3;         // encoder changes
+        // The real SVG rings are drawn ~3.2 px beyond the control radius, so the
+        // encoder arc rides the real ring.
+        var spotR = (control.R + 3.2) * KnobScale(control);         // the outer device's dashed ring
+        // Example: spotR 13.2 gives an inner radius of 13.2 * 0.58 + 0.9 = 8.556.
+        var radius = device?.Ring == "inner" ? spotR * 0.58 + 0.9   // the inner device's shorter ring
+                                             : spotR + 2.2;         // just outside the device's own ring
+        var cx = control.Cx;
+        var cy = control.Cy;
+        var startDeg = cw ? 30d : 150d;         // start well clear of the split/pointer
+        // For ev <= 1 the arc runs from 30° to -170°, toward falling angles. On this y-down canvas
+        // that turns counterclockwise on screen, which matches the SweepDirection chosen below.
+        var endDeg = cw ? startDeg - 200d : startDeg + 200d;   // 200° sweep
+        Point At(double deg)
+        {
+            var r = deg * Math.PI / 180.0;
+            return new Point(cx + radius * Math.Cos(r), cy + radius * Math.Sin(r));
+        }
+        var geo = new StreamGeometry();
+        using (var g = geo.Open())
+        {
+            g.BeginFigure(At(startDeg), false, false);
+            // The sweep is 200°, more than half a circle, so isLargeArc must be true. Otherwise
+            // WPF would draw the 160° arc between the same two points.
+            g.ArcTo(At(endDeg), new Size(radius, radius), 0, true,
+                cw ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
+                true, false);
+        }
+        // Freezing makes the geometry immutable, which lets WPF render it without change tracking.
+        geo.Freeze();
+        var stroke = Res("CheckBrush");
+        var arc = new Path
+        {
+            Data = geo,
+            Stroke = stroke,
+            // encoder changes are drawn thicker
+            StrokeThickness = green ? 1.4 : 1,
+            StrokeStartLineCap = PenLineCap.Round,
+            StrokeEndLineCap = PenLineCap.Round,
+            Opacity = 1.0
+        };
+        // Arrowhead at the arc's end, tangent = travel direction.
+        var tip = At(endDeg);
+        var phi = endDeg * Math.PI / 180.0;
+        // This is the derivative of (cos, sin) along the travel direction. For falling angles it
+        // is (sin, -cos), so the head points the way the arc is drawn.
+        var dir = cw
+            ? new Vector(Math.Sin(phi), -Math.Cos(phi))
+            : new Vector(-Math.Sin(phi), Math.Cos(phi));
+        // The head scales with the ring, clamped to 0.7..1.15. At radius 12 the factor is 1,
+        // giving 4.2 or 4.8. At radius 6 the factor clamps to 0.7, giving 2.94 for a plain arc.
+        var headLen = (green ? 4.8 : 4.2) * Math.Clamp(radius / 12.0, 0.7, 1.15);
+        var headHalf = headLen * 0.55;
+        var baseC = tip - dir * headLen;
+        var perp = new Vector(-dir.Y, dir.X);
+        var hg = new StreamGeometry();
+        using (var g = hg.Open())
+        {
+            g.BeginFigure(tip, true, true);
+            g.LineTo(baseC + perp * headHalf, true, false);
+            g.LineTo(baseC - perp * headHalf, true, false);
+        }
+        hg.Freeze();
+        var head = new Path { Data = hg, Fill = stroke };
+
+        // Overlays ignore hit testing so they never take clicks meant for the spots beneath.
+        var host = new Canvas { IsHitTestVisible = false };
+        host.Children.Add(arc);
+        host.Children.Add(head);
+        // A tiny dot at the start end so the track reads as a stroke origin.
+        {
+            var s = At(startDeg);
+            var dot = new Ellipse { Width = 1.7, Height = 1.7, Fill = stroke, IsHitTestVisible = false };
+            // Half of the 1.7 size, so the dot is centred on the arc start.
+            Canvas.SetLeft(dot, s.X - 0.85);
+            Canvas.SetTop(dot, s.Y - 0.85);
+            host.Children.Add(dot);
+        }
+
+        // Encoder arcs and direction carets share one entry per control id. A new flash of either
+        // kind removes the one still showing, and its timer is stopped so it cannot fire later.
+        if (_arrows.TryGetValue(control.Id, out var prev))
+        {
+            prev.timer.Stop();
+            _arrowLayer.Children.Remove(prev.host);
+        }
+        _arrowLayer.Children.Add(host);
+        // The arrow stays 520 ms, longer than the 220 ms press flash.
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(520) };
+        timer.Tick += (_, _) =>
+        {
+            timer.Stop();
+            _arrowLayer.Children.Remove(host);
+            // A newer flash may already own this id, so the entry is only dropped if it still
+            // points at this host.
+            if (_arrows.TryGetValue(control.Id, out var cur) && cur.host == host)
+                _arrows.Remove(control.Id);
+        };
+        _arrows[control.Id] = (host, timer);
+        timer.Start();
+    }
+
+    /// <summary>Directional caret flash at the spot. Device is
+    /// "RNG_UP|DN|L|R" for the range knob's direction dots.</summary>
+    public void FlashDirection(PanelControl? control, string device)
+    {
+        if (control is null) return;
+        // Direction angle; 0=right, 90=down.
+        var ang = device switch
+        {
+            "RNG_UP" => -90.0,
+            "RNG_DN" => 90.0,
+            "RNG_L" => 180.0,
+            "RNG_R" => 0.0,
+            _ => double.NaN,
+        };
+        // Device names outside the four RNG_ values draw nothing.
+        if (double.IsNaN(ang)) return;
+        var rad = ang * Math.PI / 180.0;
+        var dir = new Vector(Math.Cos(rad), Math.Sin(rad));
+        var center = new Point(control.Cx, control.Cy);
+        var spotR = (control.R + 3.2) * KnobScale(control);
+        // A caret riding just outside the device's own SVG ring, pointing along
+        // travel.
+        var stem = center + (dir * (spotR * 0.47));   // just outside the split line
+        var tip = center + (dir * (spotR + 1.0));     // caret pokes past the device ring
+        var baseC = tip - (dir * 2.8);
+        var perp = new Vector(-dir.Y, dir.X);
+        var hg = new StreamGeometry();
+        using (var g = hg.Open())
+        {
+            g.BeginFigure(tip, true, true);
+            g.LineTo(baseC + perp * 1.6, true, false);
+            g.LineTo(baseC - perp * 1.6, true, false);
+        }
+        hg.Freeze();
+        var ring = Res("CheckBrush");
+        // The line ends 0.5 inside the head, so no gap shows between stem and caret.
+        var caret = baseC + (dir * 0.5);          // stem runs under the head
+        var host = new Canvas { IsHitTestVisible = false };
+        host.Children.Add(new Line
+        {
+            X1 = stem.X, Y1 = stem.Y, X2 = caret.X, Y2 = caret.Y,
+            Stroke = ring, StrokeThickness = 1.6,
+            StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round
+        });
+        host.Children.Add(new Path { Data = hg, Fill = ring });
+        // Same replacement rule as the encoder arc, so a caret and an arc never overlap on one
+        // control.
+        if (_arrows.TryGetValue(control.Id, out var prev))
+        {
+            prev.timer.Stop();
+            _arrowLayer.Children.Remove(prev.host);
+        }
+        _arrowLayer.Children.Add(host);
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(520) };
+        timer.Tick += (_, _) =>
+        {
+            timer.Stop();
+            _arrowLayer.Children.Remove(host);
+            if (_arrows.TryGetValue(control.Id, out var cur) && cur.host == host)
+                _arrows.Remove(control.Id);
+        };
+        _arrows[control.Id] = (host, timer);
+        timer.Start();
+    }
+
+    // Completed devices as (module, device, direction); direction is "" for
+    // non-encoder devices and "L"/"R" for encoder directions.
+    private readonly HashSet<(string mod, string dev, string dir)> _doneDevices = new();
+
+    public void SetDoneDevices(IEnumerable<(string mod, string dev, string dir)> done)
+    {
+        // The set is cleared first, so each call replaces the completed set instead of adding to
+        // it. Duplicate tuples collapse in the HashSet.
+        _doneDevices.Clear();
+        foreach (var k in done) _doneDevices.Add(k);
+        foreach (var s in _spots.Values) Refresh(s);
+    }
+
+    /// <summary>
+    /// All() is true on an empty list, so the Count guard keeps a control with no devices from
+    /// counting as done. Only entries with direction "" count, so encoder L/R completions alone
+    /// never complete a control.
+    /// </summary>
+    private bool IsControlDone(PanelControl c) =>
+        c.Devices.Count > 0 && c.Devices.All(d => _doneDevices.Contains((d.Module, d.Device, "")));
+
+    private sealed class Spot
+    {
+        public required PanelControl Control;
+        public required Shape Ring;
+        // Knob arc-only indicators: one row (outer or inner) per direction.
+        public Path? OuterArcL, OuterArcR, InnerArcL, InnerArcR;
+        // Push dot
+        public Ellipse? PushDot;
+        // Named directional dots for 'range' (RNG_UP/DN/L/R).
+        public Dictionary<string, Ellipse>? DirDots;
+        public bool Hover;
+        // Active feedback: accent ring + bright fill, cleared 220 ms later.
+        public bool Flashing;
+        public DispatcherTimer? FlashTimer;
+    }
+
+    private void Refresh(Spot spot)
+    {
+        var ring = spot.Ring;
+        var c = spot.Control;
+        if (c.Kind == "knob")
+        {
+            // Arc-only indicators per encoder device and direction.
+            var outerDev = c.Devices.FirstOrDefault(dv => dv.Ring == "outer")
+                           ?? c.Devices.FirstOrDefault(dv => dv.Ring != "inner" && !dv.Device.StartsWith("PUSH_") && !dv.Device.StartsWith("RNG_"));
+            var innerDev = c.Devices.FirstOrDefault(dv => dv.Ring == "inner");
+            ApplyArc(spot.OuterArcL, outerDev, "L");
+            ApplyArc(spot.OuterArcR, outerDev, "R");
+            ApplyArc(spot.InnerArcL, innerDev, "L");
+            ApplyArc(spot.InnerArcR, innerDev, "R");
+            // 'range' direction dots: named device per dot (RNG_UP etc.).
+            if (spot.DirDots is not null)
+            {
+                foreach (var (devName, dot) in spot.DirDots)
+                {
+                    var dev = c.Devices.FirstOrDefault(x => x.Device == devName);
+                    var done = dev is not null && _doneDevices.Contains((dev.Module, dev.Device, ""));
+                    dot.Visibility = done ? Visibility.Visible : Visibility.Hidden;
+                    if (done) dot.Fill = Res("CheckBrush");
+                }
+            }
+        }
+        if (spot.PushDot is { } pd)
+        {
+            var dev = c.Devices.FirstOrDefault(dv => dv.Device.StartsWith("PUSH_"));
+            var done = dev is not null && _doneDevices.Contains((dev.Module, dev.Device, ""));
+            pd.Visibility = done ? Visibility.Visible : Visibility.Hidden;
+            if (done) pd.Fill = Res("CheckBrush");
+        }
+        // Hover lowers the opacity, so every refresh resets it first. Otherwise a later state
+        // would inherit the dimmed ring.
+        ring.Opacity = 1;
+        ring.StrokeDashArray = null;
+        // A flash outranks done, selected and hover, and returns before any of them is applied.
+        if (spot.Flashing)
+        {
+            // Instant full feedback: bright accent ring + spot fill.
+            ring.Visibility = Visibility.Visible;
+            ring.Stroke = Res("AccentBrush");
+            ring.Fill = HiFill(89);   // ~35% — noticeable against the panel art
+            return;
+        }
+        // Knobs are left out because their completion shows through the arcs and dots above.
+        if (c.Kind != "knob" && IsControlDone(c))
+        {
+            // Every device of the control has completed — keys/discs get a solid tint.
+            ring.Visibility = Visibility.Visible;
+            // The CheckBrush resource has to be a SolidColorBrush, because its colour is reused
+            // with a new alpha.
+            var brush = (SolidColorBrush)Res("CheckBrush");
+            ring.Stroke = brush;
+            // Alpha out of 255: light 80/48 is about 31%/19%, and dark 70/30 is about 27%/12%. The
+            // selected control gets the stronger tint.
+            ring.Fill = new SolidColorBrush(Color.FromArgb(
+                _light ? (_selectedId == c.Id ? (byte)80 : (byte)48)
+                       : (_selectedId == c.Id ? (byte)70 : (byte)30),
+                brush.Color.R, brush.Color.G, brush.Color.B));
+        }
+        else if (_selectedId == c.Id)
+        {
+            ring.Visibility = Visibility.Visible;
+            ring.Stroke = Res("AccentBrush");
+            // 34/255 is about 13%, lighter than the 89 used for a flash.
+            ring.Fill = HiFill(34);
+        }
+        else if (spot.Hover)
+        {
+            ring.Visibility = Visibility.Visible;
+            ring.Stroke = Res("AccentBrush");
+            ring.Fill = Brushes.Transparent;
+            ring.Opacity = 0.45;
+        }
+        else
+        {
+            ring.Visibility = Visibility.Hidden;
+        }
+    }
+
+    // Per-device encoder completion → arcs sit on the actual device ring:
+    // inner for ring "inner", outer for "outer".
+    private void ApplyArc(Path? arc, PanelDevice? dev, string dir)
+    {
+        if (arc is null) return;
+        var done = dev is not null && _doneDevices.Contains((dev.Module, dev.Device, dir));
+        arc.Visibility = done ? Visibility.Visible : Visibility.Hidden;
+        if (done) arc.Stroke = Res("CheckBrush");
+    }
+
+    /// <summary>
+    /// A dark tint is used on the light theme and a light tint on the dark one, so the fill
+    /// contrasts with the face.
+    /// </summary>
+    private Brush HiFill(byte alpha) => _light
+        ? new SolidColorBrush(Color.FromArgb(alpha, 0x17, 0x17, 0x1A))
+        : new SolidColorBrush(Color.FromArgb(alpha, 0xF2, 0xF2, 0xEF));
+
+    // Half-circle indicator arc from the top to the bottom of the ring, on the
+    // left or right side.
+    private static Path MakeArc(double cx, double cy, double r, bool left)
+    {
+        var geo = new StreamGeometry();
+        using (var g = geo.Open())
+        {
+            // From top to bottom, Counterclockwise bulges left on this y-down canvas and Clockwise
+            // bulges right. At exactly 180° the sweep direction, not isLargeArc, picks the side.
+            g.BeginFigure(new Point(cx, cy - r), false, false);
+            g.ArcTo(new Point(cx, cy + r), new Size(r, r), 0, false,
+                left ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
+                true, false);
+        }
+        geo.Freeze();
+        // It starts hidden, and ApplyArc shows it and sets its stroke once that direction is done.
+        return new Path
+        {
+            Data = geo,
+            StrokeThickness = 0.7,
+            IsHitTestVisible = false,
+            Visibility = Visibility.Hidden
+        };
+    }
+}
