@@ -161,11 +161,11 @@ public partial class MainWindow
         // Online charts always open the first entry of WebDefs; flight tracking below uses the
         // third.
         BtnSrcOnline.Click  += (_, _) => { CloseUploadPanel(); ShowWeb(WebDefs[0], null); };   // 在线航图 → 直接用第一张卡的图
-        // These patterns act only once CoreWebView2 exists and history allows the move, so clicks
-        // before the page has initialised are ignored.
-        BtnWebBack.Click    += (_, _) => { if (_web is { CoreWebView2: { CanGoBack: true } cw }) cw.GoBack(); };
-        BtnWebFwd.Click     += (_, _) => { if (_web is { CoreWebView2: { CanGoForward: true } cw }) cw.GoForward(); };
-        BtnWebHome.Click    += (_, _) => { if (_webDef is { } d && _web is not null) _web.CoreWebView2?.Navigate(d.Url); };
+        // The handlers act on the current page only once CoreWebView2 exists and history allows the
+        // move, so clicks before the page has initialised are ignored.
+        BtnWebBack.Click    += WebBack_Click;
+        BtnWebFwd.Click     += WebForward_Click;
+        BtnWebHome.Click    += WebHome_Click;
         RefreshWebNavTexts();
         BtnChartSearch.Click  += (_, _) => DoChartSearch();
         TxtChartQuery.KeyDown += (_, e) => { if (e.Key == Key.Enter) DoChartSearch(); };

@@ -480,7 +480,7 @@ namespace TorveRia
                 var style = "full";   // 单屏：完整版
                 if (dual && mode == "clock") style = role == "PFD" ? "clockOnly" : "weatherOnly";   // 双屏时钟：主屏只放时钟，副屏放天气
                 else if (dual && mode == "radar") style = role == "PFD" ? "radar" : "list";   // 双屏航班动态雷达：主屏铺简约圆雷达，副屏铺航班列表
-                var w = new StandbyWindow(d, mode, c.lat, c.lon, radius, style);
+                var w = new StandbyWindow(d, mode, c.Lat, c.Lon, radius, style);
                 // Closing one window by the user removes only its role. A later OpenStandby
                 // replaces entries by role.
                 w.ClosedByUser += () => { _standbyWins.Remove(role); UpdateStandbyButton(); };
@@ -543,9 +543,9 @@ namespace TorveRia
         private void UpdateStandbyModeButtons()
         {
             var mode = AppSettings.GetStandbyMode();
-            SetSeg(BtnModeRadar, mode == "radar");
-            SetSeg(BtnModeClock, mode == "clock");
-            SetSeg(BtnModeOff, mode == "off");
+            MarkSeg(BtnModeRadar, mode == "radar");
+            MarkSeg(BtnModeClock, mode == "clock");
+            MarkSeg(BtnModeOff, mode == "off");
             bool radarMode = mode == "radar";   // 雷达中心只在航班雷达模式下有用，其它模式收起
             RowStandbyCenter.Visibility = radarMode ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -103,7 +103,8 @@ public partial class MainWindow : Window
         foreach (var (grp, label) in new[] { ("DP", Loc.L("离场", "Departures")), ("STAR", Loc.L("进场", "Arrivals")), ("IAP", Loc.L("进近", "Approaches")), ("APD", Loc.L("机场图", "Airport Diagrams")), ("OTH", Loc.L("其他", "Other")) })
         {
             if (a.Charts.TryGetValue(grp, out var list))
-                AddChartRows(ChartFileList, label, list, c => c.Pdf);
+                AddChartRows(ChartFileList, label, list, src == "cn" ? c => ChartLibrary.CnPdfUrl(a.Icao, c.Pdf)
+                    : src == "user" ? c => ChartLibrary.SharedFileUrl(c.Pdf) : c => ChartLibrary.PdfUrl(_chartIndex!.Cycle, c.Pdf));
         }
         // Community shared charts: add USER rows for the same ICAO
         if (src != "user" && _chartSharedIndex != null)
@@ -118,6 +119,26 @@ public partial class MainWindow : Window
                         AddChartRows(ChartFileList, Loc.L("用户共享", "Shared by users"), list, cc => ChartLibrary.SharedFileUrl(cc.Pdf));
                 }
             }
+        }
+    }
+
+    /// <summary>一组航图：组标题 + 每张图一个列表按钮；点按即选中并在内嵌查看器里打开。</summary>
+    private void AddChartRows(Panel panel, string header, List<ChartRef> charts, Func<ChartRef, string> urlOf)
+    {
+        panel.Children.Add(new TextBlock { Text = header, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Res("MutedBrush"), Margin = new Thickness(8, 8, 8, 2) });
+        foreach (var c in charts)
+        {
+            var cc = c; Button? btn = null;
+            btn = AddListButton(panel, c.Name, async () =>
+            {
+                if (_selChartBtn != null) _selChartBtn.Background = Brushes.Transparent;
+                _selChartBtn = btn; btn!.Background = Res("PanelBrush2");
+                // 记下 PDF 名：图库返回 404 时按它改走 FAA 原站
+                _chartCurrentPdf = cc.Pdf;
+                _chartCurrentUrl = urlOf(cc);
+                try { (await GetChartWebAsync()).CoreWebView2.Navigate(_chartCurrentUrl); }
+                catch (Exception ex) { SetLive(TxtChartStatus, "航图查看器启动失败（" + ex.Message + "）。", "Chart viewer failed to start (" + ex.Message + ")."); }
+            });
         }
     }
 

@@ -14,9 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using TorveRia.Aircraft;
-using TorveRia.Frames;
-using TorveRia.Protocols;
 using TorveRia.Services;
 using Forms = System.Windows.Forms;
 
@@ -114,7 +111,7 @@ public partial class MainWindow
     /// are decimal degrees, with south and west negative: Sydney is -33.87, and London's longitude
     /// is -0.13.
     /// </summary>
-    private static readonly (string cn, string zh, string en, double lat, double lon)[] StandbyCities = {
+    private static readonly (string zh, string en, string code, double lat, double lon)[] StandbyCities = {
         ("北京","Beijing","beijing",39.90,116.40), ("天津","Tianjin","tianjin",39.12,117.20),
         ("上海","Shanghai","shanghai",31.23,121.47), ("重庆","Chongqing","chongqing",29.56,106.55),
         ("石家庄","Shijiazhuang","shijiazhuang",38.04,114.51), ("太原","Taiyuan","taiyuan",37.87,112.55),

@@ -245,7 +245,7 @@ public partial class MainWindow
         if (msg.StartsWith("输入 ") || msg.StartsWith("→")) return;   // 太细碎，不入监控也不入日志
         AddFeed(msg, true);
     }
-    private void AddFeed(string text, bool muted, string? coalesceKey = null)
+    private void AddFeed(string text, bool muted = false, string? coalesceKey = null)
     {
         var now = DateTime.Now;
         _feedLog.Add($"{now:yyyy-MM-dd HH:mm:ss}  {text}");
@@ -290,7 +290,7 @@ public partial class MainWindow
     // ---------- 显示亮度 ----------
     // 模块屏亮度：直接改 PFD/MFD 窗口（不需模拟器连接）
     // 仿真机屏亮度：写 AS1000_PFD/MFD_Brightness 变量（需连接）
-    private void ApplyScreenBrightness(int pct, bool save)
+    private void ApplyScreenBrightness(int pct, bool save = false)
     {
         if (save) AppSettings.SetScreenBrightness(pct);
         // BeginInvoke queues the message onto the dispatcher, so AddFeed touches MonitorList on

@@ -93,8 +93,8 @@ namespace TorveRia
             // List at most 8 remaining items and append an ellipsis when there are more. A sign of
             // "L" reads as left, any other non-empty sign as right.
             TxtRemaining.Text = Loc.L($"{role} 还未验证 {rem.Count} 项：", $"{role}: {rem.Count} items not yet verified: ")
-                              + string.Join(Loc.L("、", ", "), rem.Take(8).Select(r => r.name +
-                                           (r.sign.Length > 0 ? " " + (r.sign == "L" ? Loc.L("左转", "Left") : Loc.L("右转", "Right")) : "")))
+                              + string.Join(Loc.L("、", ", "), rem.Take(8).Select(r => r.Device +
+                                           (r.Dir.Length > 0 ? " " + (r.Dir == "L" ? Loc.L("左转", "Left") : Loc.L("右转", "Right")) : "")))
                               + (rem.Count > 8 ? " …" : "");
         }
 

@@ -40,6 +40,232 @@ public sealed class PanelView : UserControl
 
     public event System.Action<PanelControl>? ControlClicked;
 
+    /// <summary>
+    /// Builds the panel in layout millimetres (0..Width × 0..Height) on one Canvas, scaled to fit
+    /// by a Viewbox. art is the stroke geometry and fill the filled engraving from DxfPanelArt.
+    /// </summary>
+    public PanelView(PanelLayout layout, Geometry art, Geometry fill)
+    {
+        var canvas = new Canvas { Width = layout.Width, Height = layout.Height };
+        void Put(UIElement e, double x, double y)
+        {
+            Canvas.SetLeft(e, x);
+            Canvas.SetTop(e, y);
+            canvas.Children.Add(e);
+        }
+        // Short caption: the leading upper-case words of the translated label ("E02 NAV 外圈 MHz" →
+        // "NAV", "COM XFER Swap" → "COM XFER"); the control id when none is found.
+        static string Caption(PanelControl c)
+        {
+            var words = Loc.Tr(c.Label).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .SkipWhile(w => w == "AFCS" || (w.Length > 1 && w[0] == 'E' && w.Skip(1).All(char.IsAsciiDigit)))
+                .TakeWhile(w => w.All(ch => char.IsAsciiLetterUpper(ch) || char.IsAsciiDigit(ch)) && w.Any(char.IsAsciiLetterUpper))
+                .Take(2)
+                .ToList();
+            return words.Count > 0 ? string.Join(" ", words) : c.Id;
+        }
+
+        // Device chrome: face, bezel ~4 mm around the screen, the screen and its gloss.
+        var (sx, sy, sw, sh) = layout.Screen;
+        _face = new Border { Width = layout.Width, Height = layout.Height, CornerRadius = new CornerRadius(5) };
+        Put(_face, 0, 0);
+        _bezel = new Border { Width = sw + 8, Height = sh + 8, CornerRadius = new CornerRadius(2.5), BorderThickness = new Thickness(0.6) };
+        Put(_bezel, sx - 4, sy - 4);
+        _screen = new Border { Width = sw, Height = sh, CornerRadius = new CornerRadius(0.8) };
+        Put(_screen, sx, sy);
+        _gloss = new Polygon
+        {
+            Points = new PointCollection
+            {
+                new Point(sx, sy), new Point(sx + sw, sy),
+                new Point(sx + sw, sy + sh * 0.18), new Point(sx, sy + sh * 0.42)
+            },
+            IsHitTestVisible = false
+        };
+        canvas.Children.Add(_gloss);
+        _roleText = new TextBlock { Text = "PFD", FontSize = 6, FontWeight = FontWeights.Bold, IsHitTestVisible = false };
+        Put(_roleText, sx + 4, sy + 3);
+        _subText = new TextBlock
+        {
+            Text = Loc.L("操作面板上的控件即可验证该控件", "Operate a control on the panel to verify it"),
+            FontSize = 3.2,
+            IsHitTestVisible = false
+        };
+        Put(_subText, sx + 4, sy + 11);
+
+        // Screws near the four corners.
+        _screws = new List<Ellipse>();
+        foreach (var (x, y) in new[] { (5.0, 5.0), (layout.Width - 5, 5.0), (5.0, layout.Height - 5), (layout.Width - 5, layout.Height - 5) })
+        {
+            var sc = new Ellipse { Width = 3.2, Height = 3.2, StrokeThickness = 0.3 };
+            _screws.Add(sc);
+            Put(sc, x - 1.6, y - 1.6);
+        }
+
+        // Knob discs and key faces.
+        _discs = new List<Ellipse>();
+        _innerDiscs = new List<Ellipse>();
+        _keyFaces = new List<Rectangle>();
+        foreach (var c in layout.Controls)
+        {
+            if (c.Kind == "knob")
+            {
+                var d = new Ellipse { Width = c.R * 2, Height = c.R * 2, StrokeThickness = 0.4 };
+                _discs.Add(d);
+                Put(d, c.Cx - c.R, c.Cy - c.R);
+                if (c.Devices.Any(dv => dv.Ring == "inner"))
+                {
+                    var ir = c.R * 0.58;
+                    var id = new Ellipse { Width = ir * 2, Height = ir * 2, StrokeThickness = 0.4 };
+                    _innerDiscs.Add(id);
+                    Put(id, c.Cx - ir, c.Cy - ir);
+                }
+            }
+            else
+            {
+                var k = new Rectangle { Width = c.W, Height = c.H, RadiusX = 1, RadiusY = 1, StrokeThickness = 0.3 };
+                _keyFaces.Add(k);
+                Put(k, c.Cx - c.W / 2, c.Cy - c.H / 2);
+            }
+        }
+
+        // DXF art over the chrome; it never takes clicks.
+        _fillPath = new Path { Data = fill, IsHitTestVisible = false };
+        canvas.Children.Add(_fillPath);
+        _artPath = new Path
+        {
+            Data = art,
+            StrokeThickness = 0.35,
+            StrokeStartLineCap = PenLineCap.Round,
+            StrokeEndLineCap = PenLineCap.Round,
+            StrokeLineJoin = PenLineJoin.Round,
+            IsHitTestVisible = false
+        };
+        canvas.Children.Add(_artPath);
+
+        // Captions (under a knob, clear of its arcs; centred on a key) and the XFER arrows.
+        _labels = new List<TextBlock>();
+        _xferArrows = new List<Polygon>();
+        const double fontSize = 3;
+        foreach (var c in layout.Controls)
+        {
+            var knob = c.Kind == "knob";
+            var xfer = c.Id.Contains("XFER", StringComparison.OrdinalIgnoreCase)
+                       || c.Label.Contains("XFER", StringComparison.OrdinalIgnoreCase);
+            var boxW = Math.Max(knob ? c.R * 2 + 8 : c.W, 10);
+            var midY = knob ? c.Cy + (c.R + 3.2) * KnobScale(c) + 2.6 + fontSize * 0.68
+                            : c.Cy + (xfer ? 1.6 : 0);
+            var tb = new TextBlock
+            {
+                Text = Caption(c),
+                FontSize = fontSize,
+                Width = boxW,
+                TextAlignment = TextAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                IsHitTestVisible = false
+            };
+            _labels.Add(tb);
+            Put(tb, c.Cx - boxW / 2, midY - fontSize * 0.68);
+            if (xfer)
+            {
+                // Double-headed ⇆-style glyph, above the caption on a key.
+                var ax = c.Cx;
+                var ay = knob ? c.Cy : c.Cy - 1.6;
+                var a = Math.Min(Math.Max(c.W, 8) * 0.3, 3.5);
+                const double hl = 1.3, hh = 1.0, t = 0.3;
+                var poly = new Polygon
+                {
+                    Points = new PointCollection
+                    {
+                        new Point(ax - a, ay), new Point(ax - a + hl, ay - hh), new Point(ax - a + hl, ay - t),
+                        new Point(ax + a - hl, ay - t), new Point(ax + a - hl, ay - hh), new Point(ax + a, ay),
+                        new Point(ax + a - hl, ay + hh), new Point(ax + a - hl, ay + t), new Point(ax - a + hl, ay + t),
+                        new Point(ax - a + hl, ay + hh)
+                    },
+                    IsHitTestVisible = false
+                };
+                _xferArrows.Add(poly);
+                canvas.Children.Add(poly);
+            }
+        }
+
+        // One spot per control. A transparent hit shape under the ring takes the mouse, because
+        // Refresh hides the ring and Hidden shapes do not hit-test.
+        foreach (var c in layout.Controls)
+        {
+            var knob = c.Kind == "knob";
+            var spotR = (c.R + 3.2) * KnobScale(c);
+            var rw = knob ? spotR * 2 : c.W + 1.6;
+            var rh = knob ? spotR * 2 : c.H + 1.6;
+            Shape hit = knob ? new Ellipse() : new Rectangle { RadiusX = 1.4, RadiusY = 1.4 };
+            hit.Width = rw;
+            hit.Height = rh;
+            hit.Fill = Brushes.Transparent;
+            hit.Cursor = System.Windows.Input.Cursors.Hand;
+            Put(hit, c.Cx - rw / 2, c.Cy - rh / 2);
+            Shape ring = knob ? new Ellipse() : new Rectangle { RadiusX = 1.4, RadiusY = 1.4 };
+            ring.Width = rw;
+            ring.Height = rh;
+            ring.StrokeThickness = 0.6;
+            ring.IsHitTestVisible = false;
+            ring.Visibility = Visibility.Hidden;
+            Put(ring, c.Cx - rw / 2, c.Cy - rh / 2);
+
+            var spot = new Spot { Control = c, Ring = ring };
+            if (knob)
+            {
+                spot.OuterArcL = MakeArc(c.Cx, c.Cy, spotR + 2.2, true);
+                spot.OuterArcR = MakeArc(c.Cx, c.Cy, spotR + 2.2, false);
+                canvas.Children.Add(spot.OuterArcL);
+                canvas.Children.Add(spot.OuterArcR);
+                if (c.Devices.Any(dv => dv.Ring == "inner"))
+                {
+                    spot.InnerArcL = MakeArc(c.Cx, c.Cy, spotR * 0.58 + 0.9, true);
+                    spot.InnerArcR = MakeArc(c.Cx, c.Cy, spotR * 0.58 + 0.9, false);
+                    canvas.Children.Add(spot.InnerArcL);
+                    canvas.Children.Add(spot.InnerArcR);
+                }
+            }
+            if (c.Devices.Any(dv => dv.Device.StartsWith("PUSH_")))
+            {
+                // Knobs: centre of the knob; keys: the upper-right corner, clear of the caption.
+                spot.PushDot = new Ellipse { Width = 1.8, Height = 1.8, IsHitTestVisible = false, Visibility = Visibility.Hidden };
+                if (knob) Put(spot.PushDot, c.Cx - 0.9, c.Cy - 0.9);
+                else Put(spot.PushDot, c.Cx + c.W / 2 - 2.4, c.Cy - c.H / 2 + 0.6);
+            }
+            if (c.Id == "RANGE")
+            {
+                // Just outside the ring, inside the outer arcs (spotR + 2.2).
+                spot.DirDots = new Dictionary<string, Ellipse>();
+                var dr = spotR + 1.1;
+                foreach (var (name, dx, dy) in new[] { ("RNG_UP", 0.0, -1.0), ("RNG_DN", 0.0, 1.0), ("RNG_L", -1.0, 0.0), ("RNG_R", 1.0, 0.0) })
+                {
+                    var dot = new Ellipse { Width = 1.4, Height = 1.4, IsHitTestVisible = false, Visibility = Visibility.Hidden };
+                    spot.DirDots[name] = dot;
+                    Put(dot, c.Cx + dx * dr - 0.7, c.Cy + dy * dr - 0.7);
+                }
+            }
+
+            hit.MouseEnter += (_, _) => { spot.Hover = true; Refresh(spot); };
+            hit.MouseLeave += (_, _) => { spot.Hover = false; Refresh(spot); };
+            hit.MouseLeftButtonUp += (_, e) =>
+            {
+                e.Handled = true;
+                ControlClicked?.Invoke(c);
+            };
+            _spots[c.Id] = spot;
+        }
+
+        // Encoder arcs and direction carets go on top and never take clicks.
+        _arrowLayer = new Canvas { Width = layout.Width, Height = layout.Height, IsHitTestVisible = false };
+        Put(_arrowLayer, 0, 0);
+
+        Content = new Viewbox { Stretch = Stretch.Uniform, Child = canvas };
+        // Colours every element and refreshes the spots, so nothing is unset before the host
+        // calls SetTheme.
+        SetTheme(false);
+    }
+
     private static Brush Res(string key) => (Brush)System.Windows.Application.Current.Resources[key];
 
     public void SetTheme(bool light)

@@ -80,7 +80,7 @@ namespace TorveRia
         /// returns a non-zero HRESULT, it throws, or either DPI is below 48. That floor keeps the
         /// scale at 0.5 or more, so the divisions that follow never blow up.
         /// </summary>
-        private static (double X, double Y) DisplayScale(System.Drawing.Rectangle b)
+        internal static (double X, double Y) DisplayScale(System.Drawing.Rectangle b)
         {
             try
             {
@@ -218,6 +218,19 @@ namespace TorveRia
                         : now.ToString("M月d日 dddd", new CultureInfo("zh-CN"));
                 }
 
+                // 天气卡片:取到天气才填好并显示;取不到就保持原样(只剩时钟)
+                async Task RefreshWeather()
+                {
+                    var wx = await FetchWeather(lat, lon);
+                    if (wx == null) return;
+                    cityT.Text = AppSettings.GetStandbyCityName();
+                    iconHost.Content = new Viewbox { Child = MakeWxIcon(wx.Kind) };
+                    tempT.Text = wx.Temp + "°";
+                    condT.Text = wx.Cond;
+                    hlT.Text = Loc.L($"最高 {wx.Hi}° · 最低 {wx.Lo}°", $"H {wx.Hi}° · L {wx.Lo}°");
+                    wxCard.Visibility = Visibility.Visible;
+                }
+
                 // 时间/日期每 250ms 刷一次(很便宜),天气每 30 分钟刷新一次
                 UpdateClock();
                 // A 250 ms tick means a new minute appears within a quarter second of changing;
@@ -290,6 +303,28 @@ namespace TorveRia
             var root = new Grid { Background = new SolidColorBrush(Color.FromRgb(0, 0, 0)) };
             root.Children.Add(body);
             Content = root;
+
+            // 取不到天气时在状态行说明;取到就填满城市、图标、温度、天况、高低温与逐小时条
+            async Task RefreshWeatherFull()
+            {
+                var wx = await FetchWeather(lat, lon);
+                if (wx == null) { statusT.Text = Loc.L("天气获取失败(网络不通或服务无响应),稍后自动重试。", "Could not get the weather (no network or no response); retrying later."); return; }
+                cityT.Text = AppSettings.GetStandbyCityName();
+                iconHost.Content = new Viewbox { Child = MakeWxIcon(wx.Kind) };
+                tempT.Text = wx.Temp + "°";
+                condT.Text = wx.Cond;
+                hlT.Text = Loc.L($"最高 {wx.Hi}° · 最低 {wx.Lo}°", $"H {wx.Hi}° · L {wx.Lo}°");
+                strip.Children.Clear();
+                foreach (var (time, kind, temp) in wx.Hours)
+                {
+                    var cell = new StackPanel { Margin = new Thickness(hh * 0.018, 0, hh * 0.018, 0) };
+                    cell.Children.Add(new TextBlock { Text = time, FontFamily = segoe, FontSize = Math.Min(32, hh * 0.023), Foreground = faint, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+                    cell.Children.Add(new Viewbox { Child = MakeWxIcon(kind), Width = Math.Min(72, hh * 0.05), Height = Math.Min(72, hh * 0.05), Margin = new Thickness(0, hh * 0.006, 0, hh * 0.006) });
+                    cell.Children.Add(new TextBlock { Text = temp + "°", FontFamily = segoe, FontSize = Math.Min(36, hh * 0.026), Foreground = ink, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+                    strip.Children.Add(cell);
+                }
+                statusT.Text = Loc.L($"{DateTime.Now:HH:mm} 更新", $"Updated {DateTime.Now:HH:mm}");
+            }
 
             _ = RefreshWeatherFull();
             _wxTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
@@ -412,6 +447,18 @@ namespace TorveRia
             96 or 99 => (WxKind.Thunder, "雷阵雨伴冰雹", "Thunderstorm, Hail"),
             _ => (WxKind.Overcast, "—", "—"),
         };
+
+        // 月牙:在图标的 100×100 坐标里画一个大圆减去偏右上的小圆,再按 scale 缩放、(dx, dy) 平移
+        private static void Moon(Canvas cv, double scale, double dx, double dy)
+        {
+            var crescent = new CombinedGeometry(GeometryCombineMode.Exclude,
+                new EllipseGeometry(new System.Windows.Point(50, 50), 30, 30),
+                new EllipseGeometry(new System.Windows.Point(64, 38), 26, 26));
+            var t = new TransformGroup();
+            t.Children.Add(new ScaleTransform(scale, scale));
+            t.Children.Add(new TranslateTransform(dx, dy));
+            cv.Children.Add(new System.Windows.Shapes.Path { Data = crescent, Fill = new SolidColorBrush(Color.FromRgb(0xFF, 0xD8, 0x5A)), RenderTransform = t });
+        }
 
         // 100×100 的矢量天气图标
         private static Canvas MakeWxIcon(WxKind kind)

@@ -361,14 +361,14 @@ public static class AppSettings
         });
     }
 
-    public static void SetCheckDone(string unitId, IEnumerable<string> items)
+    public static void SetCheckDone(string unitId, IEnumerable<string>? items = null)
     {
         Update(root =>
         {
             if (root["checkDone"] is not JsonObject map)
                 root["checkDone"] = map = new JsonObject();
             var arr = new JsonArray();
-            foreach (var it in items) arr.Add(it);
+            foreach (var it in items ?? Array.Empty<string>()) arr.Add(it);
             // An empty list deletes the unit, so it no longer appears in GetCheckDoneKeys.
             if (arr.Count == 0) map.Remove(unitId); else map[unitId] = arr;
         });

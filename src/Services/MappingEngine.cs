@@ -203,7 +203,7 @@ public sealed class MappingEngine
         return result;
     }
 
-    public IReadOnlyList<(string, string, string)> GetInputItems(string role)
+    public IReadOnlyList<(string module, string hw, string type)> GetInputItems(string role)
     {
         if (!_tables.TryGetValue(role, out var table)) return Array.Empty<(string, string, string)>();
         return table.Select(kv => (kv.Key.module, kv.Value.Device, kv.Value.Kind)).ToList();

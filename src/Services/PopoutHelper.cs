@@ -142,7 +142,7 @@ namespace TorveRia.Services
             title.Contains("PFD", StringComparison.OrdinalIgnoreCase) ||
             title.Contains("MFD", StringComparison.OrdinalIgnoreCase);
 
-        public static List<(IntPtr hWnd, string title, string processName)> FindPopoutWindows()
+        public static List<(IntPtr h, string title, string proc)> FindPopoutWindows()
         {
             var found = new List<(IntPtr hWnd, uint pid, RECT rc, int area, string title, string proc)>();
             EnumWindows((h, _) =>

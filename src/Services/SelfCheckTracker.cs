@@ -131,7 +131,7 @@ public sealed class SelfCheckTracker
     /// Units, not items. Three controls and two encoders give Total 7. One encoder turned left only
     /// adds 1 to Done.
     /// </summary>
-    public (int Done, int Total) Progress(string groupKey)
+    public (int done, int total) Progress(string groupKey)
         => _byGroup.TryGetValue(groupKey, out var s) ? (s.Done.Count, TotalUnits(s)) : (0, 0);
 
     /// <summary>单项是否全部动过：控制台 = 任意；编码器 = L 与 R 都动过。</summary>
