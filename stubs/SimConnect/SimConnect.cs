@@ -78,10 +78,10 @@ public class SimConnect : IDisposable
             throw new COMException("模拟器未运行（SimConnect 替身）", unchecked((int)0x80004005));
     }
 
-    /// <summary>派发待处理的消息：连接后第一次调用触发 OnRecvOpen。</summary>
+    /// <summary>派发待处理的消息：连接后、已有人订阅 OnRecvOpen 时，第一次调用触发它（之前消息留在队列里）。</summary>
     public void ReceiveMessage()
     {
-        if (_openSent) return;
+        if (_openSent || OnRecvOpen is null) return;
         _openSent = true;
         OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN { szApplicationName = "SimConnect stand-in" });
     }

@@ -3,7 +3,7 @@
 //   GET  /api/update/latest   → {"version","notes","url"} 最新版清单
 //   GET  /api/update/package  → 发布目录打成的 zip
 //   POST /api/feedback        → 收下一条反馈（JSON），留在 Feedback 里
-// 测试在进程内启动它；也可单独运行：dotnet run --project stubs/UpdateServer -- <发布目录> <版本号> [端口]
+// 测试在进程内启动它，并把 UpdateService.ServerBase 指向它。
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -86,14 +86,5 @@ public sealed class UpdateServer : IDisposable
     public void Dispose()
     {
         try { _listener.Stop(); _listener.Close(); } catch { }
-    }
-
-    public static void Main(string[] args)
-    {
-        if (args.Length < 2) { Console.WriteLine("用法：UpdateServer <发布目录> <版本号> [端口]"); return; }
-        using var server = new UpdateServer(args[0], args[1], "", args.Length > 2 ? int.Parse(args[2]) : 0);
-        Console.WriteLine("更新服务器替身：" + server.BaseUrl + "（回车退出）");
-        Console.ReadLine();
-        foreach (var f in server.Feedback) Console.WriteLine("反馈：" + f);
     }
 }
