@@ -99,10 +99,12 @@ public static class UpdateService
         var files = Path.Combine(workDir, "files");
         File.WriteAllText(script,
             "@echo off\r\n" +
+            // 脚本按 UTF-8 写出：先把控制台切到 UTF-8，中文路径才不会乱
+            "chcp 65001 >nul\r\n" +
             ":wait\r\n" +
             $"tasklist /FI \"PID eq {Environment.ProcessId}\" | find \"{Environment.ProcessId}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n" +
             $"xcopy \"{files}\\*\" \"{AppDir}\\\" /E /Y /Q >nul\r\n" +
-            $"start \"\" \"{exe}\"\r\n", Encoding.Default);
+            $"start \"\" \"{exe}\"\r\n", new UTF8Encoding(false));
         var psi = new ProcessStartInfo("cmd.exe", $"/c \"{script}\"")
         {
             UseShellExecute = true,
