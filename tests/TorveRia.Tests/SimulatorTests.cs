@@ -114,6 +114,42 @@ public class SimulatorTests
         await Wait.Until(() => { lock (ids) return ids.Contains("xp:g1000:Cirrus SR22"); });
     }
 
+    [Fact]
+    public async Task Msfs_wins_while_both_simulators_are_connected()
+    {
+        using var xp = new FakeXPlane();
+        SimConnect.SimulatorRunning = true;
+        var (backend, _) = Shipped.Engine();
+        using var __ = backend;
+        backend.XPlane.TargetPort = xp.Port;
+        backend.Start(IntPtr.Zero);
+
+        await Wait.Until(() => { backend.PumpMessage(); return backend.Msfs.IsConnected && backend.XPlane.IsConnected; });
+
+        Assert.Equal("msfs", backend.Kind);
+    }
+
+    [Fact]
+    public async Task Xplane_step_first_subscribes_then_writes_from_the_echoed_value()
+    {
+        SimConnect.SimulatorRunning = false;
+        using var xp = new FakeXPlane { Value = 3 };
+        using var backend = new BackendHost();
+        backend.XPlane.TargetPort = xp.Port;
+        backend.Start(IntPtr.Zero);
+        await Wait.Until(() => backend.IsConnected);
+        bool IsDref(byte[] p, float v) => Encoding.ASCII.GetString(p, 0, 4) == "DREF" && BitConverter.ToSingle(p, 5) == v
+                                          && Encoding.ASCII.GetString(p, 9, 8) == "sim/test";
+
+        backend.SendRpn("step:sim/test:1");
+        await Wait.Until(() => xp.Packets.Any(p => Encoding.ASCII.GetString(p, 0, 4) == "RREF" && Encoding.ASCII.GetString(p, 13, 8) == "sim/test"));
+        await Task.Delay(300);
+        Assert.DoesNotContain(xp.Packets, p => IsDref(p, 4));
+        backend.SendRpn("step:sim/test:1");
+
+        await Wait.Until(() => xp.Packets.Any(p => IsDref(p, 4)));
+    }
+
     /// <summary>映射表里某项的 X-Plane 规格（MappingEngine 只对外给出 MSFS 命令，xp 从同一份发布文件读）。</summary>
     private static string XpSpec(string unit, string module, string device, string action)
     {
