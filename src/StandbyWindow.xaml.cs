@@ -223,11 +223,7 @@ namespace TorveRia
                 {
                     var wx = await FetchWeather(lat, lon);
                     if (wx == null) return;
-                    cityT.Text = AppSettings.GetStandbyCityName();
-                    iconHost.Content = new Viewbox { Child = MakeWxIcon(wx.Kind) };
-                    tempT.Text = wx.Temp + "°";
-                    condT.Text = wx.Cond;
-                    hlT.Text = Loc.L($"最高 {wx.Hi}° · 最低 {wx.Lo}°", $"H {wx.Hi}° · L {wx.Lo}°");
+                    FillCurrent(wx, cityT, iconHost, tempT, condT, hlT);
                     wxCard.Visibility = Visibility.Visible;
                 }
 
@@ -309,11 +305,7 @@ namespace TorveRia
             {
                 var wx = await FetchWeather(lat, lon);
                 if (wx == null) { statusT.Text = Loc.L("天气获取失败(网络不通或服务无响应),稍后自动重试。", "Could not get the weather (no network or no response); retrying later."); return; }
-                cityT.Text = AppSettings.GetStandbyCityName();
-                iconHost.Content = new Viewbox { Child = MakeWxIcon(wx.Kind) };
-                tempT.Text = wx.Temp + "°";
-                condT.Text = wx.Cond;
-                hlT.Text = Loc.L($"最高 {wx.Hi}° · 最低 {wx.Lo}°", $"H {wx.Hi}° · L {wx.Lo}°");
+                FillCurrent(wx, cityT, iconHost, tempT, condT, hlT);
                 strip.Children.Clear();
                 foreach (var (time, kind, temp) in wx.Hours)
                 {
@@ -447,6 +439,16 @@ namespace TorveRia
             96 or 99 => (WxKind.Thunder, "雷阵雨伴冰雹", "Thunderstorm, Hail"),
             _ => (WxKind.Overcast, "—", "—"),
         };
+
+        // 时钟页卡片与天气页共用:城市、图标、温度、天况、高低温
+        private static void FillCurrent(WxInfo wx, TextBlock cityT, ContentControl iconHost, TextBlock tempT, TextBlock condT, TextBlock hlT)
+        {
+            cityT.Text = AppSettings.GetStandbyCityName();
+            iconHost.Content = new Viewbox { Child = MakeWxIcon(wx.Kind) };
+            tempT.Text = wx.Temp + "°";
+            condT.Text = wx.Cond;
+            hlT.Text = Loc.L($"最高 {wx.Hi}° · 最低 {wx.Lo}°", $"H {wx.Hi}° · L {wx.Lo}°");
+        }
 
         // 月牙:在图标的 100×100 坐标里画一个大圆减去偏右上的小圆,再按 scale 缩放、(dx, dy) 平移
         private static void Moon(Canvas cv, double scale, double dx, double dy)

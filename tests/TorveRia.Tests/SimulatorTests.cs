@@ -8,11 +8,19 @@ namespace TorveRia.Tests;
 /// <summary>面板按键 / 旋钮经 MappingEngine 到模拟器：MSFS（SimConnect 替身）与 X-Plane（本机 UDP）。</summary>
 public class SimulatorTests
 {
+    /// <summary>按 MainWindow 的接法启动后端：msfs 决定 SimConnect 替身是否「在运行」，xp 不为空时 X-Plane 指向它。</summary>
+    private static (BackendHost, MappingEngine) Started(bool msfs, FakeXPlane? xp = null)
+    {
+        SimConnect.SimulatorRunning = msfs;
+        var (backend, engine) = Shipped.Engine();
+        if (xp != null) backend.XPlane.TargetPort = xp.Port;
+        backend.Start(IntPtr.Zero);
+        return (backend, engine);
+    }
+
     private static async Task<(BackendHost, MappingEngine)> ConnectedToMsfs()
     {
-        SimConnect.SimulatorRunning = true;
-        var (backend, engine) = Shipped.Engine();
-        backend.Start(IntPtr.Zero);
+        var (backend, engine) = Started(msfs: true);
         // 窗口消息泵的替代：反复 PumpMessage，直到 OnRecvOpen 到达、通道就绪
         await Wait.Until(() => { backend.PumpMessage(); return backend.IsConnected; });
         engine.RegisterModule("hub-msfs", "SN-MSFS-" + Guid.NewGuid().ToString("N"));
@@ -74,12 +82,9 @@ public class SimulatorTests
     [Fact]
     public async Task Panel_knob_reaches_xplane_when_no_msfs_runs()
     {
-        SimConnect.SimulatorRunning = false;
         using var xp = new FakeXPlane();
-        var (backend, engine) = Shipped.Engine();
+        var (backend, engine) = Started(msfs: false, xp);
         using var _ = backend;
-        backend.XPlane.TargetPort = xp.Port;
-        backend.Start(IntPtr.Zero);
         await Wait.Until(() => backend.IsConnected);
         Assert.Equal("xplane", backend.Kind);
         engine.RegisterModule("hub-xp", "SN-XP-" + Guid.NewGuid().ToString("N"));
@@ -118,11 +123,8 @@ public class SimulatorTests
     public async Task Msfs_wins_while_both_simulators_are_connected()
     {
         using var xp = new FakeXPlane();
-        SimConnect.SimulatorRunning = true;
-        var (backend, _) = Shipped.Engine();
+        var (backend, _) = Started(msfs: true, xp);
         using var __ = backend;
-        backend.XPlane.TargetPort = xp.Port;
-        backend.Start(IntPtr.Zero);
 
         await Wait.Until(() => { backend.PumpMessage(); return backend.Msfs.IsConnected && backend.XPlane.IsConnected; });
 
@@ -132,11 +134,9 @@ public class SimulatorTests
     [Fact]
     public async Task Xplane_step_first_subscribes_then_writes_from_the_echoed_value()
     {
-        SimConnect.SimulatorRunning = false;
         using var xp = new FakeXPlane { Value = 3 };
-        using var backend = new BackendHost();
-        backend.XPlane.TargetPort = xp.Port;
-        backend.Start(IntPtr.Zero);
+        var (backend, _) = Started(msfs: false, xp);
+        using var __ = backend;
         await Wait.Until(() => backend.IsConnected);
         bool IsDref(byte[] p, float v) => Encoding.ASCII.GetString(p, 0, 4) == "DREF" && BitConverter.ToSingle(p, 5) == v
                                           && Encoding.ASCII.GetString(p, 9, 8) == "sim/test";
