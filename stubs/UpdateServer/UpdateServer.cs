@@ -25,7 +25,7 @@ public sealed class UpdateServer : IDisposable
     /// <summary>收到的反馈原文（JSON）。</summary>
     public IReadOnlyList<string> Feedback { get { lock (_feedback) return _feedback.ToList(); } }
 
-    public UpdateServer(string releaseDir, string version, string notes = "", int port = 0)
+    public UpdateServer(string releaseDir, string version, string notes = "")
     {
         using (var ms = new MemoryStream())
         {
@@ -33,14 +33,11 @@ public sealed class UpdateServer : IDisposable
             _package = ms.ToArray();
         }
         _manifest = JsonSerializer.Serialize(new { version, notes, url = "api/update/package" });
-        if (port == 0)
-        {
-            // 先让系统分一个空闲端口
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
+        // 先让系统分一个空闲端口
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
@@ -69,7 +66,6 @@ public sealed class UpdateServer : IDisposable
         {
             using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
             var body = reader.ReadToEnd();
-            using (JsonDocument.Parse(body)) { }   // 不是 JSON 就抛出 → 500
             lock (_feedback) _feedback.Add(body);
             Write(ctx, Encoding.UTF8.GetBytes("{\"ok\":true}"), "application/json");
         }

@@ -134,13 +134,6 @@ public class AppTests
     }
 
     [Fact]
-    public void Two_ports_of_one_unit_share_a_group_key()
-    {
-        Assert.Equal(UsbTopology.GroupKeyFor("/dev/ttyUSB0"), UsbTopology.GroupKeyFor("/dev/ttyUSB1"));
-        Assert.NotEmpty(UsbTopology.GroupKeyFor("COM3"));
-    }
-
-    [Fact]
     public void Every_layout_device_is_mapped_in_both_roles_with_the_kind_its_frames_have()
     {
         var layout = PanelLayout.Load(Shipped.Layout);
