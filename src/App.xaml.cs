@@ -27,6 +27,8 @@ namespace TorveRia
                     }
                 }));
             base.OnStartup(e);
+            // 单实例检查通过后才建主窗口：第二份副本不建窗口（托盘、后端、定时器都不启动）
+            new MainWindow().Show();
         }
         protected override void OnExit(ExitEventArgs e)
         {

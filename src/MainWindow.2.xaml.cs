@@ -294,6 +294,7 @@ public partial class MainWindow
         CmbMfdDisplay.SelectionChanged += (_, _) => OnDisplayChoiceChanged("MFD", CmbMfdDisplay);
         CmbPfdDisplay.DropDownOpened += (_, _) => RefreshDisplayCombos();
         CmbMfdDisplay.DropDownOpened += (_, _) => RefreshDisplayCombos();
+        RefreshDisplayCombos();   // 启动即填入已保存的显示器：自动对位与待机不必先打开设置页
         Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         // DisplaySettingsChanged is a static event and would keep this window referenced. Because
         // Closing cancels every non-exit close, Closed, and this unsubscribe, only happen on a

@@ -317,7 +317,7 @@ namespace TorveRia
             // No selection, or "(Not specified)", is stored as an empty string.
             AppSettings.SetPopoutDisplay(role, c?.Info?.DeviceName ?? "");
             // 对位框已打开时换显示器 → 关掉重开，框跟着挪（而不是让旧框留在旧屏上骗人）
-            if (_frames.ContainsKey(role)) ToggleFrame(role);
+            if (_frames.ContainsKey(role)) { ToggleFrame(role); ToggleFrame(role); }
         }
 
         private PopoutHelper.DisplayInfo ChosenDisplay(string role)

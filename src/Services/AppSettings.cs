@@ -363,6 +363,8 @@ public static class AppSettings
 
     public static void SetCheckDone(string unitId, IEnumerable<string>? items = null)
     {
+        // 不带清单（复位）时连同这台各子组合的存档一起删，免得重启时模块陆续上线又从子组合找回进度
+        if (items == null) PruneCheckDoneSubsets(unitId);
         Update(root =>
         {
             if (root["checkDone"] is not JsonObject map)

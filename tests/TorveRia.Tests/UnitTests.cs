@@ -96,10 +96,10 @@ public class UnitTests
         again.Restore("g", AppSettings.GetCheckDone(unit).Select(s => s.Split(':')).Select(p => (p[0], p[1], p.Length > 2 ? p[2] : "")));
         Assert.True(again.AllDone("g"));
 
-        // 复位按钮：不带清单 = 删掉这台的存档
+        // 复位按钮：不带清单 = 删掉这台的存档，连同模块陆续上线时存下的子组合
+        AppSettings.SetCheckDone(unit.Split('+')[0], new[] { "L1:AP" });
         AppSettings.SetCheckDone(unit);
-        Assert.Empty(AppSettings.GetCheckDone(unit));
-        Assert.DoesNotContain(unit, AppSettings.GetCheckDoneKeys());
+        Assert.DoesNotContain(AppSettings.GetCheckDoneKeys(), k => k.Split('+').All(unit.Split('+').Contains));
     }
 
     [Fact]
