@@ -18,7 +18,7 @@ public class SimulatorTests
         return (backend, engine);
     }
 
-    private static async Task<(BackendHost, MappingEngine)> ConnectedToMsfs()
+    internal static async Task<(BackendHost, MappingEngine)> ConnectedToMsfs()
     {
         var (backend, engine) = Started(msfs: true);
         // 窗口消息泵的替代：反复 PumpMessage，直到 OnRecvOpen 到达、通道就绪
@@ -27,7 +27,7 @@ public class SimulatorTests
         return (backend, engine);
     }
 
-    private static int Sent(string command) => SimConnect.Written.Count(w => w == "MF.SimVars.Set." + command);
+    internal static int Sent(string command) => SimConnect.Written.Count(w => w == "MF.SimVars.Set." + command);
 
     [Fact]
     public async Task Panel_key_reaches_msfs_as_the_mapped_command()

@@ -34,7 +34,7 @@ public class UnitTests
     }
 
     [Fact]
-    public void Aircraft_titles_pick_profiles_and_only_loaded_profiles_switch()
+    public async Task Aircraft_titles_pick_profiles_and_the_pill_switches_between_the_shipped_g1000_and_generic_profiles()
     {
         Assert.Equal("pmdg", MappingEngine.ProfileForAircraft("PMDG 737-800 BBJ2"));
         Assert.Equal("pmdg777", MappingEngine.ProfileForAircraft("Boeing 777-300ER"));
@@ -48,15 +48,26 @@ public class UnitTests
         File.WriteAllText(Path.Combine(dir, "panel", "panel.cfg"), "htmlgauge00=NavSystems/AS1000/PFD/AS1000_PFD.html");
         Assert.Equal("g1000", MappingEngine.ProfileForAircraft(Path.Combine(dir, "aircraft.cfg")));
 
-        var (_, engine) = Shipped.Engine();
+        var (backend, engine) = await SimulatorTests.ConnectedToMsfs();
+        using var _ = backend;
         var changed = new List<string>();
         engine.ProfileChanged += changed.Add;
         Assert.False(engine.SetProfile("pmdg"));
-        engine.LoadProfile("generic", Shipped.Mapping);
+        // 与 MainWindow 相同：程序旁有通用配置就载入
+        engine.LoadProfile("generic", Path.Combine(AppContext.BaseDirectory, "xg1000-mapping-generic.json"));
+        const string generic = "(>K:COM_STBY_RADIO_SWAP)", g1000 = "(>H:AS1000_PFD_COM_Switch)";
+        int g0 = SimulatorTests.Sent(generic), a0 = SimulatorTests.Sent(g1000);
+
         Assert.True(engine.SetProfile("generic"));
         Assert.False(engine.SetProfile("generic"));
-        Assert.Equal(new[] { "generic" }, changed);
-        Assert.Equal("generic", engine.ActiveProfile);
+        engine.OnButton("hub-msfs", "R1", "COM_XFER", 0);
+        await Wait.Until(() => SimulatorTests.Sent(generic) == g0 + 1);
+        Assert.True(engine.SetProfile("g1000"));
+        engine.OnButton("hub-msfs", "R1", "COM_XFER", 0);
+        await Wait.Until(() => SimulatorTests.Sent(g1000) == a0 + 1);
+
+        Assert.Equal(g0 + 1, SimulatorTests.Sent(generic));
+        Assert.Equal(new[] { "generic", "g1000" }, changed);
     }
 
     [Fact]
