@@ -45,6 +45,8 @@ public static class FlightRadarData
             var list = await FetchLolAsync(lat, lon, FetchRadiusKm);
             lock (Gate)
             {
+                // 取数期间观察点已挪走：旧点的结果不进缓存、也不记取数时刻，新点下次 Snapshot 立即重取
+                if (Moved(lat, lon)) return;
                 // This is stamped even when the fetch returned null, so a failed poll also waits
                 // the full 45 s.
                 _lastFetch = DateTime.Now;
@@ -62,7 +64,7 @@ public static class FlightRadarData
                 var list2 = await FetchOpenSkyAsync(lat, lon, FetchRadiusKm);
                 if (list2 != null) lock (Gate)
                     foreach (var f in list2)
-                        if (!string.IsNullOrEmpty(f.Icao) && (!Map.TryGetValue(f.Icao, out var old) || old.SeenAt <= f.SeenAt))
+                        if (!string.IsNullOrEmpty(f.Icao) && !Moved(lat, lon) && (!Map.TryGetValue(f.Icao, out var old) || old.SeenAt <= f.SeenAt))
                             Map[f.Icao] = f;
             }
             // SeenAt is the time the response arrived, not when the position was reported.
@@ -74,6 +76,9 @@ public static class FlightRadarData
         catch { /* пропустим до следующего опроса */ }
         finally { lock (Gate) _fetching = false; }
     }
+
+    // 与 Snapshot 清空缓存的判据相同（调用时须持有 Gate）
+    static bool Moved(double lat, double lon) => Math.Abs(_lat - lat) > 0.01 || Math.Abs(_lon - lon) > 0.01;
 
     static async Task<string?> GetAsync(string url)
     {

@@ -271,7 +271,8 @@ namespace TorveRia
         {
             // The creation task is cached, so every control, including concurrent first requests,
             // shares one environment and one user-data folder.
-            if (_envTask == null)
+            // 创建失败的任务不留：下次打开内嵌页时重新创建
+            if (_envTask == null || _envTask.IsFaulted)
             {
                 var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                        "TorveRia", "WebView2");
@@ -309,8 +310,8 @@ namespace TorveRia
                 return;
             }
             WebLoading.Visibility = Visibility.Visible;
-            // A single slot: only the latest URL requested before the control exists gets opened.
-            _pendingWebUrl = url;            // 控件回来后再把待开页落实
+            // One slot per page: only the latest URL requested before its control exists gets opened.
+            _pendingWebUrls[def.Key] = url;  // 控件回来后再把待开页落实
             _ = EnsureWebControlAsync(def);  // 首次用到时才创建控件
         }
 
@@ -334,8 +335,8 @@ namespace TorveRia
                 await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(def.Script ?? ScrollbarScript);
                 // Set the source only after the document-created script is registered, so the
                 // first page loaded also gets the script.
-                web.Source = new Uri(_pendingWebUrl ?? def.Url);
-                _pendingWebUrl = null;
+                web.Source = new Uri(_pendingWebUrls.GetValueOrDefault(def.Key) ?? def.Url);
+                _pendingWebUrls.Remove(def.Key);
                 // The control is stored only after full setup; until then ShowWeb takes the
                 // creation path again and is stopped by the guard above.
                 _webs[def.Key] = web;

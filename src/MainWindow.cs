@@ -361,6 +361,9 @@ namespace TorveRia
                 // 窗口消失了——下次弹出按新窗口处理，旧 handle 记录清掉
                 _alignedPopouts.Clear();
                 _recalledPopouts.Clear();
+                _zoomTargets.Clear();
+                _clipBase.Clear();
+                _diagLogged.Clear();
                 return (0, 0, false);
             }
             // Forget handles of windows that no longer exist, so a new window that reuses a handle

@@ -119,7 +119,7 @@ public partial class MainWindow : Window
 })();
 """;
     private WebDef _currentWebDef;
-    private string _pendingWebUrl;
+    private readonly Dictionary<string, string?> _pendingWebUrls = new();   // 每个内嵌页各自的待开页
 
     /// <summary>
     /// Held as a task, not a result, so every WebView2 awaits the same creation instead of starting

@@ -42,7 +42,9 @@ public static class AppSettings
                 File.Copy(legacy, resolved);
             // 两边都有 → 深合并"只补缺"：新位置是主，旧位置里新位置没有的键/
             // 数组元素补进去。
+            // 旧文件比新位置的文件新时才合并：新位置写过之后（复位、取消勾选）不再被旧内容补回
             if (File.Exists(resolved) && File.Exists(legacy)
+                && File.GetLastWriteTimeUtc(legacy) > File.GetLastWriteTimeUtc(resolved)
                 && JsonNode.Parse(File.ReadAllText(resolved)) is JsonObject cur
                 && JsonNode.Parse(File.ReadAllText(legacy)) is JsonObject old)
             {
@@ -188,10 +190,9 @@ public static class AppSettings
     {
         try
         {
-            // Clamping means a stored -1 reads as 0; -1 comes back only when the key is missing or
-            // unreadable.
+            // A stored -1 reads back as -1 (never set), the same as a missing or unreadable key.
             if (LoadRoot()["screenBrightness"] is JsonValue v && v.TryGetValue(out int n))
-                return Math.Clamp(n, 0, 100);
+                return Math.Clamp(n, -1, 100);
         }
         catch { /* ignore */ }
         return -1;
@@ -199,7 +200,7 @@ public static class AppSettings
 
     public static void SetScreenBrightness(int value)
     {
-        Update(root => root["screenBrightness"] = Math.Clamp(value, 0, 100));
+        Update(root => root["screenBrightness"] = Math.Clamp(value, -1, 100));
     }
 
     /// <summary>UI 主题：dark（默认）/ light。</summary>

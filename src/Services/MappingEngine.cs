@@ -189,7 +189,7 @@ public sealed class MappingEngine
                                 ? null
                                 : new Act
                                 {
-                                    Command = action.Value.GetProperty("command").GetString(),
+                                    Command = action.Value.TryGetProperty("command", out var cmd) ? cmd.GetString() : null,
                                     Xp = action.Value.TryGetProperty("xp", out var xp) ? xp.GetString() : null
                                 };
                         }
@@ -239,6 +239,8 @@ public sealed class MappingEngine
 
     public void UnregisterModule(string groupKey, string serial)
     {
+        // 掉线的模块再也发不来松开：这台按住的长按键一并放掉，免得定时器一直重发
+        lock (_heldGate) foreach (var k in _held.Keys.Where(k => k.groupKey == groupKey).ToList()) _held.Remove(k);
         if (!_groupSerials.TryGetValue(groupKey, out var set)) return;
         set.Remove(serial);
         if (set.Count == 0)
@@ -412,7 +414,7 @@ public sealed class MappingEngine
                 Log?.Invoke("→ " + what + "：" + xp);
                 return;
             }
-            if (_xpUnmappedLogged.Add(what))
+            lock (_xpUnmappedLogged) if (_xpUnmappedLogged.Add(what))
                 Log?.Invoke("未映射（X-Plane）：" + what + "（映射表 xp 字段待配）");
             return;
         }

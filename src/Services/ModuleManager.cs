@@ -34,7 +34,10 @@ public sealed class ModuleManager : IDisposable
     public event Action<string>? Log;
 
     public IReadOnlyList<ModuleInfo> Modules =>
-        _byPort.Values.Where(c => c.Info != null).Select(c => c.Info!).ToList();
+        Conns().Where(c => c.Info != null).Select(c => c.Info!).ToList();
+
+    // _byPort / _byKey 由界面线程、串口事件线程与探测续体共用：读写都在 _byPort 锁内，遍历用快照
+    private List<Conn> Conns() { lock (_byPort) return _byPort.Values.ToList(); }
 
     public void Start()
     {
@@ -54,7 +57,7 @@ public sealed class ModuleManager : IDisposable
             {
                 // Iterate a snapshot, because HandleLost removes entries from _byPort inside the
                 // loop.
-                foreach (var conn in _byPort.Values.ToList())
+                foreach (var conn in Conns())
                 {
                     if (conn.Info == null) continue;
                     double idle = (DateTime.UtcNow - conn.LastInfoUtc).TotalSeconds;
@@ -83,7 +86,7 @@ public sealed class ModuleManager : IDisposable
     /// 只开端口未认区的直接关端口（不留半开串口 → 闪退/认区假象）。扫描器会按组合键认回。</summary>
     public void ForceRescan()
     {
-        foreach (var conn in _byPort.Values.ToList())
+        foreach (var conn in Conns())
         {
             if (conn.Info != null)
                 HandleLost(conn);   // 已认区：触发重认流程（ALIVE/USB 重置 + 组键认回，身份稳定）
@@ -103,7 +106,7 @@ public sealed class ModuleManager : IDisposable
         {
             try
             {
-                foreach (var conn in _byPort.Values.ToList())
+                foreach (var conn in Conns())
                     try { OnData(conn); } catch { }
             }
             catch { }
@@ -122,11 +125,12 @@ public sealed class ModuleManager : IDisposable
                 var ports = SerialPort.GetPortNames();
                 foreach (var port in ports)
                 {
-                    if (_byPort.ContainsKey(port) || _probing.Contains(port)) continue;
-                    _probing.Add(port);
+                    lock (_byPort) if (_byPort.ContainsKey(port)) continue;
+                    // 续体在线程池上移除，_probing 的读写都加锁
+                    lock (_probing) if (!_probing.Add(port)) continue;
                     // The port leaves _probing whether the probe succeeded or failed, so a port
                     // that did not answer is tried again on the next 4 s scan.
-                    _ = ProbePort(port).ContinueWith(_ => _probing.Remove(port));
+                    _ = ProbePort(port).ContinueWith(_ => { lock (_probing) _probing.Remove(port); });
                 }
             }
             catch { }
@@ -186,10 +190,10 @@ public sealed class ModuleManager : IDisposable
             // Drop the probe reply, so the "10," line already parsed is not dispatched again once
             // Info is set.
             lock (conn.Rx) { conn.Rx.Clear(); }
-            _byPort[portName] = conn;
+            lock (_byPort) _byPort[portName] = conn;
             // The (group key, name) key is what SetOutput and HasModule look up. A second module
             // with the same pair replaces the first one here.
-            _byKey[(info.GroupKey, info.Name)] = conn;
+            lock (_byPort) _byKey[(info.GroupKey, info.Name)] = conn;
             try { port.Write("12;"); } catch { }              // ② 12,模块类型
             await Task.Delay(700);                              // ③ 等 11/12 回应
             lock (conn.Rx) { conn.Rx.Clear(); }
@@ -208,13 +212,13 @@ public sealed class ModuleManager : IDisposable
 
     private void OnData(Conn conn)
     {
-        string data;
-        try { data = conn.Port.ReadExisting(); }
-        catch { if (conn.Info != null) HandleLost(conn); return; }
-        if (string.IsNullOrEmpty(data)) return;
-
+        // 读与追加在同一把锁里：DataReceived 与轮询同时读同一口时，数据块按读出的顺序拼接
         lock (conn.Rx)
         {
+            string data;
+            try { data = conn.Port.ReadExisting(); }
+            catch { if (conn.Info != null) HandleLost(conn); return; }
+            if (string.IsNullOrEmpty(data)) return;
             conn.Rx.Append(data);
             // Until identification finishes, data just accumulates so ProbePort can search it for
             // the "10," reply.
@@ -274,7 +278,8 @@ public sealed class ModuleManager : IDisposable
     /// 写入成功即视为已下发（不做回应匹配，否则每条都超时）。</summary>
     public bool SetOutput(string groupKey, string moduleName, int value)
     {
-        if (!_byKey.TryGetValue((groupKey, moduleName), out var conn)) return false;
+        Conn? conn;
+        lock (_byPort) if (!_byKey.TryGetValue((groupKey, moduleName), out conn)) return false;
         try { conn.Port.Write($"2,0,{value};"); return true; }
         catch { HandleLost(conn); return false; }
     }
@@ -284,14 +289,16 @@ public sealed class ModuleManager : IDisposable
     {
         // Snapshot first, because SetOutput can call HandleLost, which removes entries from
         // _byKey.
-        foreach (var kv in _byKey.Where(kv => kv.Key.Module == moduleName).ToList())
+        List<KeyValuePair<(string Group, string Module), Conn>> keys;
+        lock (_byPort) keys = _byKey.Where(kv => kv.Key.Module == moduleName).ToList();
+        foreach (var kv in keys)
             SetOutput(kv.Key.Group, moduleName, value);
     }
 
     /// <summary>保活：向全部已认区模块发送 18,0（写失败静默跳过），节奏由调用方决定。</summary>
     public void SendKeepAliveAll()
     {
-        foreach (var conn in _byPort.Values.ToList())
+        foreach (var conn in Conns())
         {
             if (conn.Info == null) continue;
             try { conn.Port.Write("18,0;"); } catch { }
@@ -299,22 +306,22 @@ public sealed class ModuleManager : IDisposable
     }
 
     /// <summary>某认区键的模块是否已连接（用于复位自检判定"可能未连接"）。</summary>
-    public bool HasModule(string groupKey, string moduleName) =>
-        _byKey.ContainsKey((groupKey, moduleName));
+    public bool HasModule(string groupKey, string moduleName)
+    { lock (_byPort) return _byKey.ContainsKey((groupKey, moduleName)); }
 
     /// <summary>是否有任一组合键下名为该名字的模块已连接（自检兜底用）。</summary>
-    public bool HasAnyModule(string moduleName) =>
-        _byKey.Keys.Any(k => k.Module == moduleName);
+    public bool HasAnyModule(string moduleName)
+    { lock (_byPort) return _byKey.Keys.Any(k => k.Module == moduleName); }
 
     private void HandleLost(Conn conn)
     {
         if (conn.Info == null) return;
-        _byPort.Remove(conn.Info.PortName);
+        lock (_byPort) _byPort.Remove(conn.Info.PortName);
         var key = (conn.Info.GroupKey, conn.Info.Name);
         // Remove the key only if it still points at this connection; another port with the same
         // group key and name may have overwritten the entry, and that newer module must stay
         // reachable.
-        if (_byKey.TryGetValue(key, out var c) && c == conn) _byKey.Remove(key);
+        lock (_byPort) if (_byKey.TryGetValue(key, out var c) && c == conn) _byKey.Remove(key);
         try { conn.Port.Close(); } catch { }
         Log?.Invoke($"模块掉线：{conn.Info.Name}（{conn.Info.PortName}）");
         ModuleLost?.Invoke(conn.Info);
@@ -323,9 +330,8 @@ public sealed class ModuleManager : IDisposable
     public void Dispose()
     {
         _scanCts?.Cancel();
-        foreach (var conn in _byPort.Values)
+        foreach (var conn in Conns())
             try { conn.Port.Close(); } catch { }
-        _byPort.Clear();
-        _byKey.Clear();
+        lock (_byPort) { _byPort.Clear(); _byKey.Clear(); }
     }
 }

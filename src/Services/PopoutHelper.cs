@@ -87,7 +87,7 @@ namespace TorveRia.Services
         // ── DWM non-client rendering policy: ENABLED (2) or DISABLED (1). ──
         public static void SetFrameRendering(IntPtr hwnd, bool enabled)
         {
-            const int DWMWA_NCRENDERING_POLICY = 12;
+            const int DWMWA_NCRENDERING_POLICY = 2;
             int v = enabled ? 2 /*ENABLED*/ : 1 /*DISABLED*/;
             // The catch covers a missing dwmapi or entry point; the returned HRESULT is ignored.
             try { DwmSetWindowAttribute(hwnd, DWMWA_NCRENDERING_POLICY, ref v, 4); } catch { }
@@ -258,9 +258,10 @@ namespace TorveRia.Services
             var rgn = CreateRectRgn(target.X - rc.Left, target.Y - rc.Top,
                                     target.X - rc.Left + target.Width, target.Y - rc.Top + target.Height);
             if (rgn == IntPtr.Zero) return false;
-            // After a successful SetWindowRgn the system owns the region handle, so it is not
-            // deleted here.
+            // After a successful SetWindowRgn the system owns the region handle; a failed call
+            // leaves it ours, so it is deleted then.
             bool ok = SetWindowRgn(hWnd, rgn, true) != 0;
+            if (!ok) DeleteObject(rgn);
             // ClearWindowRegion turns frame rendering back on, so every clip applied here is
             // undone by MoveWindowTo or MoveClientTo.
             if (ok) SetFrameRendering(hWnd, false);

@@ -112,8 +112,8 @@ public sealed class SelfCheckTracker
         // An unknown device is ignored even when isEncoder is true.
         if (item.Device == null) return false;
         bool changed = false;
-        // isEncoder 为真时即按编码器处理，不论设备列表里的 Kind。
-        if (isEncoder || IsEnc(item))
+        // 按设备列表里的 Kind 处理：列为控制台的设备收到编码器输入也只记一次，不多算 L/R 两个单位。
+        if (IsEnc(item))
         {
             // For example, ev = 2 marks only R, and the default -1 marks both L and R at once.
             string[] dirs = ev switch { 0 or 1 => new[] { "L" }, 2 or 3 => new[] { "R" }, _ => new[] { "L", "R" } };

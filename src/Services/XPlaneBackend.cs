@@ -108,7 +108,8 @@ public sealed class XPlaneBackend : ISimBackend
     public void Subscribe(int id, string dataref, int freqHz = 5)
     {
         // Reusing an id replaces the dataref that SuperviseLoop resends for it.
-        _subscriptions[id] = dataref;
+        // 订阅表与步进缓存由调用线程、接收线程与监督线程共用，都在 _subscriptions 锁内读写
+        lock (_subscriptions) _subscriptions[id] = dataref;
         SendRaw(BuildRref(dataref, freqHz, id));
     }
 
@@ -150,15 +151,15 @@ public sealed class XPlaneBackend : ISimBackend
         }
         else if (action.StartsWith("step:", StringComparison.OrdinalIgnoreCase))
         {
-            SendStep(action);
+            lock (_subscriptions) SendStep(action);
         }
         else if (action.StartsWith("tog:", StringComparison.OrdinalIgnoreCase))
         {
-            SendToggle(action);
+            lock (_subscriptions) SendToggle(action);
         }
         else if (action.StartsWith("cyc:", StringComparison.OrdinalIgnoreCase))
         {
-            SendCycle(action);
+            lock (_subscriptions) SendCycle(action);
         }
         else Log?.Invoke("X-Plane 动作规格无效：" + action);
     }
@@ -434,7 +435,7 @@ public sealed class XPlaneBackend : ISimBackend
                     // Only probe replies advance the probe timestamp used for liveness.
                     if (id == ProbeId) Interlocked.Exchange(ref _lastProbeTicks, DateTime.UtcNow.Ticks);
                     // 缓存订阅值，供 step/tog/cyc 使用。
-                    if (_subscriptions.TryGetValue(id, out var dref)) _stepCache[dref] = val;
+                    lock (_subscriptions) if (_subscriptions.TryGetValue(id, out var dref)) _stepCache[dref] = val;
                     DatarefValue?.Invoke(id, val);
                 }
             }
@@ -456,7 +457,7 @@ public sealed class XPlaneBackend : ISimBackend
                 lastSubscribe = now;
                 // 探测 dataref（2Hz 足够活性检测）与已有订阅一并重发
                 SendRaw(BuildRref(ProbeRef, 2, ProbeId));
-                foreach (var kv in _subscriptions) SendRaw(BuildRref(kv.Value, 5, kv.Key));
+                lock (_subscriptions) foreach (var kv in _subscriptions) SendRaw(BuildRref(kv.Value, 5, kv.Key));
             }
 
             // Either source is enough. A 6 s window on the 2 Hz probe outlasts the 5 s resend
@@ -625,6 +626,7 @@ public sealed class XPlaneBackend : ISimBackend
             {
                 failure ??= $"进程主模块读取失败（{ex.GetType().Name}: {ex.Message}）";
             }
+            finally { p.Dispose(); }
         }
 
         // 进程目录下找不到时，尝试常见安装路径。

@@ -77,6 +77,15 @@ public class SimulatorTests
         await Task.Delay(400);
 
         Assert.Equal(afterRelease, Sent(up));
+
+        // 按住时整机掉线（与 MainWindow 的 OnModuleLost 相同：按序列号注销）：松开再也不来，重发也要停
+        engine.OnButton("hub-msfs", "R1", "RNG_UP", 0);
+        await Wait.Until(() => Sent(up) >= afterRelease + 3);
+        engine.UnregisterModule("hub-msfs", engine.UnitId("hub-msfs"));
+        await Task.Delay(300);
+        int afterLoss = Sent(up);
+        await Task.Delay(400);
+        Assert.Equal(afterLoss, Sent(up));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using TorveRia.Services;
 using Xunit;
 
@@ -94,6 +95,15 @@ public class UnitTests
         Assert.True(tracker.AllDone("g"));
         Assert.Empty(tracker.Remaining("g"));
 
+        // 列为按键的设备发来编码器帧：仍按 1 个单位记，不能把别的未测项顶成「已完成」
+        var key = items.First(i => i.type == "button");
+        var plain = new SelfCheckTracker();
+        plain.Begin("g", "PFD", items);
+        plain.MarkInput("g", key.module, key.hw, 0, isEncoder: true);
+        plain.MarkInput("g", key.module, key.hw, 2, isEncoder: true);
+        Assert.Equal(1, plain.Progress("g").done);
+        Assert.True(plain.IsDone("g", key.module, key.hw));
+
         // 存档格式与 MainWindow 相同："模块:设备" / "模块:设备:方向"
         var saved = tracker.DoneSnapshot("g").Select(d => d.Item3.Length == 0 ? d.Item1 + ":" + d.Item2 : $"{d.Item1}:{d.Item2}:{d.Item3}").ToList();
         string unit = Sn("U1") + "+" + Sn("U2");
@@ -128,6 +138,21 @@ public class UnitTests
         // .bak 是上一次保存前的版本
         Assert.Equal("en", AppSettings.GetLang());
         AppSettings.SetLang("zh");
+
+        // 程序旁的旧设置文件：比新位置的文件新时合并一次；复位后再启动，不把旧进度补回来
+        var legacy = Path.Combine(AppContext.BaseDirectory, "telravel-settings.json");
+        var start = typeof(AppSettings).GetMethod("ResolveSettingsPath", BindingFlags.NonPublic | BindingFlags.Static)!;
+        try
+        {
+            File.SetLastWriteTimeUtc(AppSettings.FilePath, DateTime.UtcNow.AddMinutes(-1));
+            File.WriteAllText(legacy, "{\"checkDone\": {\"OLD-UNIT\": [\"L1:AP\", \"L1:FD\"]}}");
+            start.Invoke(null, null);
+            Assert.Equal(new[] { "L1:AP", "L1:FD" }, AppSettings.GetCheckDone("OLD-UNIT"));
+            AppSettings.SetCheckDone("OLD-UNIT");
+            start.Invoke(null, null);
+            Assert.Empty(AppSettings.GetCheckDone("OLD-UNIT"));
+        }
+        finally { File.Delete(legacy); }
     }
 
     [Fact]
@@ -135,6 +160,8 @@ public class UnitTests
     {
         AppSettings.SetBacklightDefault(300);
         Assert.Equal(255, AppSettings.GetBacklightDefault());
+        AppSettings.SetScreenBrightness(-1);   // -1 = 从不设置
+        Assert.Equal(-1, AppSettings.GetScreenBrightness());
         AppSettings.SetLang("xx");
         Assert.Equal("zh", AppSettings.GetLang());
         AppSettings.SetCheckColor("green");
