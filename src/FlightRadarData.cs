@@ -24,7 +24,7 @@ public static class FlightRadarData
         {
             // A move of more than 0.01 degrees on either axis (about 1.1 km of latitude) empties
             // the cache and forces an immediate refetch for the new point.
-            if (Math.Abs(_lat - lat) > 0.01 || Math.Abs(_lon - lon) > 0.01)
+            if (Moved(lat, lon))
             { Map.Clear(); _lastFetch = DateTime.MinValue; _lat = lat; _lon = lon; }
             // The _fetching flag allows only one refresh at a time. It is cleared only in the
             // finally block of RefreshAsync.
@@ -77,7 +77,7 @@ public static class FlightRadarData
         finally { lock (Gate) _fetching = false; }
     }
 
-    // 与 Snapshot 清空缓存的判据相同（调用时须持有 Gate）
+    // 观察点是否已挪开：Snapshot 据此清空缓存，RefreshAsync 据此丢掉旧点的结果（调用时须持有 Gate）
     static bool Moved(double lat, double lon) => Math.Abs(_lat - lat) > 0.01 || Math.Abs(_lon - lon) > 0.01;
 
     static async Task<string?> GetAsync(string url)

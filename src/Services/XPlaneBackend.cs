@@ -120,7 +120,8 @@ public sealed class XPlaneBackend : ISimBackend
     {
         // Actions issued while disconnected are dropped, not queued.
         if (!_connected || string.IsNullOrWhiteSpace(action)) return;
-        foreach (var spec in SplitSpecs(action)) SendOne(spec);
+        // step/tog/cyc 的读-改-写与接收线程、监督线程共用订阅表和缓存，整批在锁内
+        lock (_subscriptions) foreach (var spec in SplitSpecs(action)) SendOne(spec);
     }
 
     /// <summary>按 `;` 拆分规格。</summary>
@@ -151,15 +152,15 @@ public sealed class XPlaneBackend : ISimBackend
         }
         else if (action.StartsWith("step:", StringComparison.OrdinalIgnoreCase))
         {
-            lock (_subscriptions) SendStep(action);
+            SendStep(action);
         }
         else if (action.StartsWith("tog:", StringComparison.OrdinalIgnoreCase))
         {
-            lock (_subscriptions) SendToggle(action);
+            SendToggle(action);
         }
         else if (action.StartsWith("cyc:", StringComparison.OrdinalIgnoreCase))
         {
-            lock (_subscriptions) SendCycle(action);
+            SendCycle(action);
         }
         else Log?.Invoke("X-Plane 动作规格无效：" + action);
     }
