@@ -19,7 +19,7 @@ public partial class MainWindow
             AddFeed(Loc.L("自检报告：先接入一台整机再导出", "Self-check report: connect a unit first"), true);
             return;
         }
-        var g = _selectedGroup;   // M3.223：自检报告按选中的那台整机导出
+        var g = _selectedGroup;   // 自检报告按选中的那台整机导出
         var role = RoleOfGroup(g);
         var items = _engine.GetInputItems(role);
         // Ordinal sort keeps the module order the same in every UI language.

@@ -168,7 +168,7 @@ namespace TorveRia
             if (shouldVerify) AddFeed($"{RoleOfGroup(group)} · {module} · {device} · {evName}", false, $"{group}/{module}/{device}/{evName}");
         }
 
-        // ============ 验证应用（独立子系统：复用 CheckPanel + CheckItems） ============
+        // ============ 验证应用 ============
 
         private void EnsureCheckSession(string groupKey)
         {

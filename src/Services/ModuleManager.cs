@@ -43,11 +43,11 @@ public sealed class ModuleManager : IDisposable
     {
         _scanCts = new CancellationTokenSource();
         _ = ScanLoop(_scanCts.Token);
-        _ = PollLoop(_scanCts.Token);   // 主动轮询（对齐 TorveRia STEP2：直接读串口，不依赖 DataReceived 事件）
+        _ = PollLoop(_scanCts.Token);   // 主动轮询（直接读串口，不依赖 DataReceived 事件）
         _ = HealthLoop(_scanCts.Token); // 连接健康：主动握手测活，失联就重连
     }
 
-    /// <summary>连接健康（对齐 TorveRia STEP5）：每 10 秒检查，超 12 秒无回应就太送 9 测活，
+    /// <summary>连接健康：每 10 秒检查，超 12 秒无回应就太送 9 测活，
     /// 35 秒仍无回应判定死连接（疑似睡眠唤醒后失联）主动重连。</summary>
     private async Task HealthLoop(CancellationToken ct)
     {
@@ -82,7 +82,7 @@ public sealed class ModuleManager : IDisposable
         }
     }
 
-    /// <summary>手动重置全部模块（对齐 TorveRia 并强化）：已认区的关端口让扫描重开重认；
+    /// <summary>手动重置全部模块：已认区的关端口让扫描重开重认；
     /// 只开端口未认区的直接关端口（不留半开串口 → 闪退/认区假象）。扫描器会按组合键认回。</summary>
     public void ForceRescan()
     {
@@ -98,7 +98,7 @@ public sealed class ModuleManager : IDisposable
         Log?.Invoke("已重置全部模块连接，重新扫描认区…");
     }
 
-    /// <summary>主动轮询（对齐 TorveRia STEP2）：循环直接读串口，不依赖 DataReceived 事件
+    /// <summary>主动轮询：循环直接读串口，不依赖 DataReceived 事件
     /// （HID 转接卡环境下事件投递不可靠，曾导致模块"检测不到"）。</summary>
     private async Task PollLoop(CancellationToken ct)
     {
@@ -274,7 +274,7 @@ public sealed class ModuleManager : IDisposable
             Log?.Invoke($"模块原始消息（{conn.Info.Name}）：{msg}");
     }
 
-    /// <summary>发送单个输出命令 2,0,值。对齐 TorveRia：HID 转接卡上 2 无回应，
+    /// <summary>发送单个输出命令 2,0,值。HID 转接卡上 2 无回应，
     /// 写入成功即视为已下发（不做回应匹配，否则每条都超时）。</summary>
     public bool SetOutput(string groupKey, string moduleName, int value)
     {
@@ -284,7 +284,7 @@ public sealed class ModuleManager : IDisposable
         catch { HandleLost(conn); return false; }
     }
 
-    /// <summary>复位用（全亮=240/全灭=0，见 AircraftCatalog.ModuleEndRestoreValues）：只推已连接的硬件，缺席模块安静跳过。</summary>
+    /// <summary>复位用（全亮=240/全灭=0）：只推已连接的硬件，缺席模块安静跳过。</summary>
     public void SetOutputAll(string moduleName, int value)
     {
         // Snapshot first, because SetOutput can call HandleLost, which removes entries from
