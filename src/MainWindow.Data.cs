@@ -84,14 +84,11 @@ public partial class MainWindow
 
     private sealed record WebDef(string Key, string Label, string Title, string Url, string? Script);
     /// <summary>
-    /// The SkyVector script adds its style only once, tracked by the element id. It fires resize at
-    /// most 3 times through the window.__xr counter. It reapplies every 500 ms for 13 ticks, about
-    /// 6.5 s, and then checks every second to restore the style if the page removes it. A null
-    /// Script means no script is given for that page.
+    /// SkyVector gets ChartCleanupScript. A page with a null Script gets ScrollbarScript.
     /// </summary>
     private static readonly WebDef[] WebDefs = {
         new("skyvector", "航图 · SkyVector", "航图 · SkyVector", "https://skyvector.com/",
-            "(function(){\n  var css = '#menu,#headerimg1,#headerimg2,#headerimg3,#headerimg4,#teaser,#banner,#footer{display:none !important;}'\n    + '#chart{top:0 !important;bottom:0 !important;left:0 !important;right:0 !important;}'\n    + '::-webkit-scrollbar{width:6px !important;height:6px !important;}'\n    + '::-webkit-scrollbar-thumb{background:rgba(140,140,140,.65) !important;border-radius:3px;}'\n    + '::-webkit-scrollbar-track{background:transparent !important;}'\n    + '::-webkit-scrollbar-corner{background:transparent !important;}';\n  function apply(){\n    if(!document.getElementById('telravel-clean')){\n      var st=document.createElement('style'); st.id='telravel-clean'; st.textContent=css;\n      (document.head||document.documentElement).appendChild(st);\n    }\n    if((window.__xr=(window.__xr||0)+1)<=3) window.dispatchEvent(new Event('resize'));\n  }\n  if(document.readyState==='loading') document.addEventListener('DOMContentLoaded',apply); else apply();\n  var n=0, t=setInterval(function(){ apply(); if(++n>12) clearInterval(t); }, 500);\n  setInterval(function(){ if(!document.getElementById('telravel-clean')) apply(); }, 1000);\n})();"),
+            ChartCleanupScript),
         new("chinaflier", "国内航图", "国内航图 · 飞行者联盟 EAIP", "https://aip.chinaflier.com/#/", null),
         new("livemap", "连飞", "连飞 · VATSIM / IVAO / SinoFSX", "https://dl.livemap.example/telravel-livemap-multi-v6.html", null),
     };

@@ -28,7 +28,7 @@ public partial class MainWindow
         sb.AppendLine(Loc.L("TELRAVEL XG1000 出厂自检报告", "TELRAVEL XG1000 Factory Self-Check Report"));
         sb.AppendLine("========================");
         sb.AppendLine(Loc.L($"报告时间：{DateTime.Now:yyyy-MM-dd HH:mm:ss}", $"Report time: {DateTime.Now:yyyy-MM-dd HH:mm:ss}"));
-        sb.AppendLine(Loc.L("程序版本：TorveRia M3.223", "App version: TorveRia M3.223"));
+        sb.AppendLine(Loc.L("程序版本：TorveRia " + AppVersion, "App version: TorveRia " + AppVersion));
         sb.AppendLine(Loc.L("整机角色：" + role, "Unit role: " + role));
         sb.AppendLine(Loc.L("整机标识：" + _engine.UnitId(g), "Unit ID: " + _engine.UnitId(g)));
         sb.AppendLine();
@@ -105,7 +105,7 @@ public partial class MainWindow
             // 1) 系统与程序信息
             var s = new System.Text.StringBuilder();
             s.AppendLine(Loc.L($"导出时间：{DateTime.Now:yyyy-MM-dd HH:mm:ss}", $"Exported: {DateTime.Now:yyyy-MM-dd HH:mm:ss}"));
-            s.AppendLine(Loc.L("程序版本：TorveRia M3.223", "App version: TorveRia M3.223"));
+            s.AppendLine(Loc.L("程序版本：TorveRia " + AppVersion, "App version: TorveRia " + AppVersion));
             s.AppendLine(Loc.L($"系统：{Environment.OSVersion}（{(Environment.Is64BitOperatingSystem ? "64 位" : "32 位")}）",
                               $"OS: {Environment.OSVersion} ({(Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit")})"));
             s.AppendLine(Loc.L("电脑：" + Environment.MachineName + " / 用户 " + Environment.UserName, "PC: " + Environment.MachineName + " / User " + Environment.UserName));

@@ -54,7 +54,7 @@ namespace TorveRia
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == 1026)   // 桥接通道的自定义消息（WM_USER + 2）
+            if (msg == MsfsBackend.WM_USER_SIMCONNECT)   // 桥接通道的自定义消息（WM_USER + 2）
             {
                 _backend.PumpMessage();       // 排空桥接通道
                 // Only the bridge message is marked handled. Everything else, power broadcasts
@@ -402,7 +402,7 @@ namespace TorveRia
                 var url = "https://nominatim.openstreetmap.org/search?format=json&limit=1&q=" + Uri.EscapeDataString(q);
                 // Nominatim 要求请求带 User-Agent
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
-                req.Headers.UserAgent.ParseAdd("TorveRia/M3.223");
+                req.Headers.UserAgent.ParseAdd("TorveRia/" + AppVersion);
                 req.Headers.AcceptLanguage.ParseAdd(Loc.En ? "en" : "zh-CN");
                 using var resp = await GeoHttp.SendAsync(req);
                 resp.EnsureSuccessStatusCode();
@@ -477,11 +477,10 @@ namespace TorveRia
             {
                 var d = ChosenDisplay(role); if (d == null) continue;
                 var c = AppSettings.GetStandbyCenter();
-                int radius = 300;
                 var style = "full";   // 单屏：完整版
                 if (dual && mode == "clock") style = role == "PFD" ? "clockOnly" : "weatherOnly";   // 双屏时钟：主屏只放时钟，副屏放天气
                 else if (dual && mode == "radar") style = role == "PFD" ? "radar" : "list";   // 双屏航班动态雷达：主屏铺简约圆雷达，副屏铺航班列表
-                var w = new StandbyWindow(d, mode, c.Lat, c.Lon, radius, style);
+                var w = new StandbyWindow(d, mode, c.Lat, c.Lon, FlightRadarData.FetchRadiusKm, style);
                 // Closing one window by the user removes only its role. A later OpenStandby
                 // replaces entries by role.
                 w.ClosedByUser += () => { _standbyWins.Remove(role); UpdateStandbyButton(); };

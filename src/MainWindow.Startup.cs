@@ -58,7 +58,7 @@ public partial class MainWindow
         InitializeComponent();
         _light = false;
         ThemeManager.Apply(_light);
-        Title = "TorveRia M3.223";
+        Title = "TorveRia " + AppVersion;
 
         _engine = new MappingEngine(_backend);
         _defaultBrightness = AppSettings.GetBacklightDefault(20);
@@ -242,7 +242,7 @@ public partial class MainWindow
         ChkAutostart.Checked += (_, _) => AppSettings.SetAutostart(true);
         ChkAutostart.Unchecked += (_, _) => AppSettings.SetAutostart(false);
         BtnWebsite.Click += (_, _) => OpenWebsite();
-        TxtVersionInfo.Text = Loc.L("当前版本 M3.223", "Version M3.223");
+        TxtVersionInfo.Text = Loc.L("当前版本 " + AppVersion, "Version " + AppVersion);
         ChkAutoUpdate.IsChecked = AppSettings.GetAutoUpdate();
         ChkAutoUpdate.Checked += (_, _) => AppSettings.SetAutoUpdate(true);
         ChkAutoUpdate.Unchecked += (_, _) => AppSettings.SetAutoUpdate(false);
@@ -272,7 +272,7 @@ public partial class MainWindow
             if (text.Length == 0 || FbIsDefault(text)) { SetLive(TxtFbStatus, "先写反馈内容再提交。", "Please write your feedback first."); return; }
             BtnFbSubmit.IsEnabled = false; SetLive(TxtFbStatus, "正在提交…", "Sending…");
             // The signature uses the language active at submit time.
-            string tag = Loc.L("\n——来自 TorveRia M3.223", "\n— Sent from TorveRia M3.223");
+            string tag = Loc.L("\n——来自 TorveRia " + AppVersion, "\n— Sent from TorveRia " + AppVersion);
             var (ok, info) = await UpdateService.SendFeedbackAsync(TxtFbName.Text.Trim(), TxtFbContact.Text.Trim(), FbStripUntouched(text) + tag);
             if (ok) SetLive(TxtFbStatus, "已收到，谢谢您的反馈！", "Received — thank you for your feedback!");
             else { _liveTexts.Remove(TxtFbStatus); TxtFbStatus.Text = info; }
@@ -341,6 +341,6 @@ public partial class MainWindow
             _backend.Dispose();
         };
 
-        AddFeed("TorveRia M3.223 已启动");
+        AddFeed("TorveRia " + AppVersion + " 已启动");
     }
 }
