@@ -60,8 +60,7 @@ namespace TorveRia
             dc.DrawText(sub, new Point(s * 3, s * 8.2));
 
             // 大号数字「航班数量」置于标题行右侧。
-            string cnt = $"{list.Count}";
-            var bigN = FT(cnt, "Segoe UI", FontWeights.Bold, s * 7.5, ink);
+            var bigN = FT($"{list.Count}", "Segoe UI", FontWeights.Bold, s * 7.5, ink);
             dc.DrawText(bigN, new Point(W - s * 3 - bigN.Width, s * 2.2));
             var unit = FT(Services.Loc.L("架", ""), "Microsoft YaHei UI", FontWeights.Normal, s * 2.6, dim);
             // Drawn only when the unit text has width; it starts 0.4 s right of the count's
@@ -99,9 +98,8 @@ namespace TorveRia
                 var (f, d, b) = list[i];
                 // The list is nearest first, so index 0, the closest flight, is marked amber.
                 var nameBrush = i == 0 ? amber : ink;
-                string name = f.DisplayName;
-                dc.DrawText(FT(name, "Segoe UI", FontWeights.Bold, s * 3.0, nameBrush), new Point(colFlight, y0));
-                dc.DrawText(FT(string.IsNullOrEmpty(f.Type) ? "—" : f.Type!, "Segoe UI", FontWeights.Normal, s * 2.7, dim), new Point(colType, y0 + s * 0.2));
+                dc.DrawText(FT(f.DisplayName, "Segoe UI", FontWeights.Bold, s * 3.0, nameBrush), new Point(colFlight, y0));
+                dc.DrawText(FT(string.IsNullOrEmpty(f.Type) ? "—" : f.Type, "Segoe UI", FontWeights.Normal, s * 2.7, dim), new Point(colType, y0 + s * 0.2));
                 // A missing altitude or speed shows a dash instead of a number.
                 dc.DrawText(FT(f.AltM != null ? $"{f.AltM.Value.ToString("#,##0", NumFmt)} m" : "—", "Segoe UI", FontWeights.Normal, s * 2.7, ink), new Point(colAlt, y0 + s * 0.2));
                 dc.DrawText(FT(f.SpeedKmh != null ? $"{f.SpeedKmh.Value.ToString("#,##0", NumFmt)} km/h" : "—", "Segoe UI", FontWeights.Normal, s * 2.7, ink), new Point(colSpd, y0 + s * 0.2));

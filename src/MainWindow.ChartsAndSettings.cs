@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         var b = new Button
         {
             Content = text,
-            Style = (Style)Application.Current.Resources["ListItemButton"],
+            Style = StyleRes("ListItemButton"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
         b.Click += (_, _) => onClick();
@@ -45,12 +45,12 @@ public partial class MainWindow : Window
                     {
                         // The click handler captures btn, which is assigned once the button
                         // exists, so a click highlights the button that was clicked.
-                        var aa = a; Button? btn = null;
+                        Button? btn = null;
                         btn = AddListButton(ChartAptList, a.Icao + " · " + a.Name, () =>
                         {
                             if (_selAptBtn != null) _selAptBtn.Background = Brushes.Transparent;
                             _selAptBtn = btn; btn!.Background = Res("PanelBrush2");
-                            FillChartList(aa, "cn");
+                            FillChartList(a, "cn");
                         });
                     }
                 if (_chartSharedIndex != null)
@@ -59,12 +59,12 @@ public partial class MainWindow : Window
                         // Each code is listed once. When an airport is in both the domestic and
                         // shared indexes, only the domestic entry is shown.
                         if (_chartCnIndex != null && _chartCnIndex.Airports.Any(x => x.Icao == a.Icao)) continue;
-                        var aa = a; Button? btn = null;
+                        Button? btn = null;
                         btn = AddListButton(ChartAptList, a.Icao + " · " + Loc.L("用户共享", "Shared"), () =>
                         {
                             if (_selAptBtn != null) _selAptBtn.Background = Brushes.Transparent;
                             _selAptBtn = btn; btn!.Background = Res("PanelBrush2");
-                            FillChartList(aa, "user");
+                            FillChartList(a, "user");
                         });
                     }
                 return;
@@ -81,15 +81,15 @@ public partial class MainWindow : Window
                 AddListHint(ChartAptList, "没有找到（图库含美国与国内机场）。");
             foreach (var a in res)
             {
-                var aa = a; Button? btn = null;
+                Button? btn = null;
                 btn = AddListButton(ChartAptList, $"{a.Icao} · {a.Name} · {a.City}", () =>
                 {
                     if (_selAptBtn != null) _selAptBtn.Background = Brushes.Transparent;
                     _selAptBtn = btn; btn!.Background = Res("PanelBrush2");
                     // The source is chosen by membership. The domestic index wins over shared, and
                     // an airport in neither is treated as FAA.
-                    FillChartList(aa, _chartCnIndex != null && _chartCnIndex.Airports.Contains(aa) ? "cn"
-                                   : _chartSharedIndex != null && _chartSharedIndex.Airports.Contains(aa) ? "user" : "faa");
+                    FillChartList(a, _chartCnIndex != null && _chartCnIndex.Airports.Contains(a) ? "cn"
+                                   : _chartSharedIndex != null && _chartSharedIndex.Airports.Contains(a) ? "user" : "faa");
                 });
             }
         }
@@ -128,14 +128,14 @@ public partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = header, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Res("MutedBrush"), Margin = new Thickness(8, 8, 8, 2) });
         foreach (var c in charts)
         {
-            var cc = c; Button? btn = null;
+            Button? btn = null;
             btn = AddListButton(panel, c.Name, async () =>
             {
                 if (_selChartBtn != null) _selChartBtn.Background = Brushes.Transparent;
                 _selChartBtn = btn; btn!.Background = Res("PanelBrush2");
                 // 记下 PDF 名：图库返回 404 时按它改走 FAA 原站
-                _chartCurrentPdf = cc.Pdf;
-                _chartCurrentUrl = urlOf(cc);
+                _chartCurrentPdf = c.Pdf;
+                _chartCurrentUrl = urlOf(c);
                 try { (await GetChartWebAsync()).CoreWebView2.Navigate(_chartCurrentUrl); }
                 catch (Exception ex) { SetLive(TxtChartStatus, "航图查看器启动失败（" + ex.Message + "）。", "Chart viewer failed to start (" + ex.Message + ")."); }
             });

@@ -119,9 +119,8 @@ public partial class MainWindow
 
             // 2) 模块清单
             var m = new System.Text.StringBuilder();
-            const string none = "(no modules online at export time)";
             // Writes a placeholder line so an empty device list is visible in the bundle.
-            if (_modules.Modules.Count == 0) m.AppendLine(Loc.L("（导出时无模块在线）", none));
+            if (_modules.Modules.Count == 0) m.AppendLine(Loc.L("（导出时无模块在线）", "(no modules online at export time)"));
             foreach (var mod in _modules.Modules.OrderBy(x => x.GroupKey, StringComparer.Ordinal).ThenBy(x => x.Name, StringComparer.Ordinal))
                 m.AppendLine(Loc.L(
                     $"{RoleOfGroup(mod.GroupKey)} · 组 {mod.GroupKey} · {mod.Name} · 序列号 {mod.Serial} · 固件 {mod.Version} · 端口 {mod.PortName}",

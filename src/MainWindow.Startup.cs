@@ -106,11 +106,10 @@ public partial class MainWindow
         {   // 交换按钮
             // The swap button starts collapsed and is added after both slot rows, so it sits below
             // them when shown.
-            var sw = new Button { Content = "⇄ 交换 PFD / MFD", Style = (Style)StyleRes("GhostButtonSlow"), FontSize = 11.5, HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            _btnSwap = new Button { Content = "⇄ 交换 PFD / MFD", Style = StyleRes("GhostButtonSlow"), FontSize = 11.5, HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                                   Margin = new Thickness(0, 2, 0, 0), Visibility = Visibility.Collapsed };
-            _btnSwap = sw;                                                      // 互换 PFD/MFD 角色
-            sw.Click += (_, _) => { SwapRoles(); };
-            UnitList.Children.Add(sw);
+            _btnSwap.Click += (_, _) => { SwapRoles(); };                       // 互换 PFD/MFD 角色
+            UnitList.Children.Add(_btnSwap);
         }
         RefreshSlots();
         RefreshCheckRows();

@@ -141,12 +141,11 @@ namespace TorveRia
             {
                 // ── 时钟(variant=="clockOnly" 时仅时钟,variant=="full" 时时钟+天气) ──
                 // 日期在上、时分在下,包在一个垂直 StackPanel 里。
-                double my = DisplayScale(display.Bounds).Y;
                 // Screen height in DIPs, never below 600 so that fonts and margins stay readable
                 // on small or odd screens. Each size is a fraction of it, capped by Math.Min. For
                 // example, at 1080 px and scale 1.5, hh is 720 and the full-mode clock is 154.8;
                 // the 340 cap only applies once hh reaches about 1581.
-                double hh = Math.Max(600, display.Bounds.Height / my);   // 逻辑分辨率下的屏高
+                double hh = Math.Max(600, display.Bounds.Height / scale.Y);   // 逻辑分辨率下的屏高
                 // ── 计算基础 ──
                 var ink = new SolidColorBrush(Color.FromRgb(0xFF, 0xFF, 0xFF));
                 var sub = new SolidColorBrush(Color.FromRgb(0xD8, 0xD8, 0xDE));
@@ -198,12 +197,11 @@ namespace TorveRia
                 };
                 // The card starts Collapsed and stays hidden until weather data makes it visible;
                 // a failed fetch therefore leaves only the clock.
-                var wxCard = card;
                 var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 panel.Children.Add(clockStack);
                 if (!clockOnly)
                 {
-                    panel.Children.Add(wxCard);
+                    panel.Children.Add(card);
                 }
                 var root = new Grid { Background = new SolidColorBrush(Color.FromRgb(0, 0, 0)) };
                 root.Children.Add(panel);
@@ -224,7 +222,7 @@ namespace TorveRia
                     var wx = await FetchWeather(lat, lon);
                     if (wx == null) return;
                     FillCurrent(wx, cityT, iconHost, tempT, condT, hlT);
-                    wxCard.Visibility = Visibility.Visible;
+                    card.Visibility = Visibility.Visible;
                 }
 
                 // 时间/日期每 250ms 刷一次(很便宜),天气每 30 分钟刷新一次

@@ -508,10 +508,9 @@ public sealed class XPlaneBackend : ISimBackend
         string? last = null;
         // Trim removes the '\r' of CRLF lines. The last match wins, so a later load replaces an
         // earlier one.
-        foreach (var raw in logText.Split('\n'))
+        foreach (var line in logText.Split('\n'))
         {
             const string marker = "Loading airplane number 0 with ";
-            var line = raw;
             int i = line.IndexOf(marker, StringComparison.Ordinal);
             if (i >= 0) last = line[(i + marker.Length)..].Trim();
         }
@@ -660,7 +659,7 @@ public sealed class XPlaneBackend : ISimBackend
         try
         {
             // Once found, the path is reused until a read fails.
-            if (_logPath == null) _logPath ??= FindLogPath();
+            _logPath ??= FindLogPath();
             if (_logPath == null) return -1;
             string text;
             try
