@@ -71,10 +71,10 @@ internal sealed class CheckRow
             return;
         }
         // Passed needs a non-zero total; done above total still counts as passed.
-        bool done_ = total > 0 && done >= total;
-        _status.Text = done_ ? Loc.L($"全部通过 ✓ {done} / {total}", $"All passed ✓ {done} / {total}") : Loc.L($"已验证 {done} / {total}", $"Verified {done} / {total}");
-        _status.Foreground = done_ ? Res("CheckBrush") : Res("MutedBrush");
-        _fill.Background = done_ ? Res("CheckBrush") : Res("AccentBrush");
+        bool passed = total > 0 && done >= total;
+        _status.Text = passed ? Loc.L($"全部通过 ✓ {done} / {total}", $"All passed ✓ {done} / {total}") : Loc.L($"已验证 {done} / {total}", $"Verified {done} / {total}");
+        _status.Foreground = passed ? Res("CheckBrush") : Res("MutedBrush");
+        _fill.Background = passed ? Res("CheckBrush") : Res("AccentBrush");
         _fillCol.Width = new GridLength(Math.Max(done, 0), GridUnitType.Star);
         // Clamping keeps star widths non-negative; done above total leaves the rest at zero, so
         // the bar is full.

@@ -55,9 +55,9 @@ public static class FlightRadarData
                         if (!string.IsNullOrEmpty(f.Icao)) Map[f.Icao] = f;
             }
             // OpenSky is polled at most every 10 minutes
-            bool os;
-            lock (Gate) os = (DateTime.Now - _lastOpenSky).TotalMinutes >= 10;
-            if (os)
+            bool pollOpenSky;
+            lock (Gate) pollOpenSky = (DateTime.Now - _lastOpenSky).TotalMinutes >= 10;
+            if (pollOpenSky)
             {
                 // Stamped before the request, so a failed OpenSky call also waits 10 minutes.
                 lock (Gate) _lastOpenSky = DateTime.Now;

@@ -66,16 +66,16 @@ public partial class MainWindow
         // The base mapping always loads. Each aircraft profile below is optional and is skipped
         // when its file is absent.
         _engine.Load(System.IO.Path.Combine(self, "xg1000-mapping.json"));
-        string msfsProfile = System.IO.Path.Combine(self, "xg1000-mapping-generic.json");
-        if (System.IO.File.Exists(msfsProfile)) _engine.LoadProfile("generic", msfsProfile);
-        string xpMap = System.IO.Path.Combine(self, "xg1000-mapping-pmdg.json");
-        if (System.IO.File.Exists(xpMap)) _engine.LoadProfile("pmdg", xpMap);
-        string xpMapB = System.IO.Path.Combine(self, "xg1000-mapping-pmdg777.json");
-        if (System.IO.File.Exists(xpMapB)) _engine.LoadProfile("pmdg777", xpMapB);
-        string aMap = System.IO.Path.Combine(self, "xg1000-mapping-a32nx.json");
-        if (System.IO.File.Exists(aMap)) _engine.LoadProfile("a32nx", aMap);
-        string fxMap = System.IO.Path.Combine(self, "xg1000-mapping-fenix.json");
-        if (System.IO.File.Exists(fxMap)) _engine.LoadProfile("fenix", fxMap);
+        string genericMap = System.IO.Path.Combine(self, "xg1000-mapping-generic.json");
+        if (System.IO.File.Exists(genericMap)) _engine.LoadProfile("generic", genericMap);
+        string pmdgMap = System.IO.Path.Combine(self, "xg1000-mapping-pmdg.json");
+        if (System.IO.File.Exists(pmdgMap)) _engine.LoadProfile("pmdg", pmdgMap);
+        string pmdg777Map = System.IO.Path.Combine(self, "xg1000-mapping-pmdg777.json");
+        if (System.IO.File.Exists(pmdg777Map)) _engine.LoadProfile("pmdg777", pmdg777Map);
+        string a32nxMap = System.IO.Path.Combine(self, "xg1000-mapping-a32nx.json");
+        if (System.IO.File.Exists(a32nxMap)) _engine.LoadProfile("a32nx", a32nxMap);
+        string fenixMap = System.IO.Path.Combine(self, "xg1000-mapping-fenix.json");
+        if (System.IO.File.Exists(fenixMap)) _engine.LoadProfile("fenix", fenixMap);
         string wtMap = System.IO.Path.Combine(self, "xg1000-mapping-wtboeing.json");          // WT Boeing 配置档
         if (System.IO.File.Exists(wtMap)) _engine.LoadProfile("wtboeing", wtMap);
         string iniMap = System.IO.Path.Combine(self, "xg1000-mapping-ini.json");
@@ -85,12 +85,12 @@ public partial class MainWindow
         string ini350Map = System.IO.Path.Combine(self, "xg1000-mapping-ini350.json");
         if (System.IO.File.Exists(ini350Map)) _engine.LoadProfile("ini350", ini350Map);
         _layout = PanelLayout.Load(System.IO.Path.Combine(self, "panel-layout.json"));
-        Geometry face, lines;
+        Geometry art, fill;
         // A missing or unreadable DXF falls back to empty geometries so the panel view still
         // builds.
-        try { (face, lines) = DxfPanelArt.Load(System.IO.Path.Combine(self, "panel-face.dxf")); }
-        catch { face = new StreamGeometry(); lines = new StreamGeometry(); }
-        _panel = new PanelView(_layout, face, lines);
+        try { (art, fill) = DxfPanelArt.Load(System.IO.Path.Combine(self, "panel-face.dxf")); }
+        catch { art = new StreamGeometry(); fill = new StreamGeometry(); }
+        _panel = new PanelView(_layout, art, fill);
         PanelHost.Content = _panel;
         _panel.SetTheme(_light);
         _panel.ControlClicked += c => { _panel.Select(c.Id); };

@@ -137,8 +137,8 @@ namespace TorveRia
             RefreshCheckRows();
         }
 
-        private static readonly string[] _ev4 = { "左转", "左快", "右转", "右快" };
-        private static readonly string[] _ev4L = { "Left", "Left fast", "Right", "Right fast" };
+        private static readonly string[] EncoderStepNames = { "左转", "左快", "右转", "右快" };
+        private static readonly string[] EncoderStepNamesEn = { "Left", "Left fast", "Right", "Right fast" };
 
         private void OnInput(string group, string module, string device, int ev, bool isEncoder)
         {
@@ -163,7 +163,7 @@ namespace TorveRia
                 }
             }
             // Clamp keeps ev a valid index into the four encoder names.
-            string evName = isEncoder ? (Loc.En ? _ev4L : _ev4)[Math.Clamp(ev, 0, 3)] : ev == 0 ? Loc.L("按下", "Pressed") : Loc.L("松开", "Released");
+            string evName = isEncoder ? (Loc.En ? EncoderStepNamesEn : EncoderStepNames)[Math.Clamp(ev, 0, 3)] : ev == 0 ? Loc.L("按下", "Pressed") : Loc.L("松开", "Released");
             // 只有计入验证的输入进流水
             if (shouldVerify) AddFeed($"{RoleOfGroup(group)} · {module} · {device} · {evName}", false, $"{group}/{module}/{device}/{evName}");
         }
@@ -456,10 +456,10 @@ namespace TorveRia
                 if (ChosenDisplay(r) != null) picked.Add(r);
             // List only as many chosen displays as popouts were found. With 1 popout and both
             // displays chosen, only "PFD" is named.
-            int dim = Math.Min(found, picked.Count);
+            int listed = Math.Min(found, picked.Count);
             SetLive(TxtPopoutStatus,
-                $"已把 {placed} 块弹屏对到 {string.Join("、", picked.Take(dim))} 显示器（共找到 {found} 块弹屏）。",
-                $"Aligned {placed} popout(s) to {string.Join(", ", picked.Take(dim))} ({found} popout(s) found).");
+                $"已把 {placed} 块弹屏对到 {string.Join("、", picked.Take(listed))} 显示器（共找到 {found} 块弹屏）。",
+                $"Aligned {placed} popout(s) to {string.Join(", ", picked.Take(listed))} ({found} popout(s) found).");
             if (placed > 0)
                 AddFeed(Loc.L($"弹屏对位完成：{placed} 块到位", $"Popout alignment done: {placed} placed"), true);
         }

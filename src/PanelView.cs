@@ -358,10 +358,10 @@ public sealed class PanelView : UserControl
     public void FlashEncoder(PanelControl? control, PanelDevice? device, int ev)
     {
         if (control is null) return;
-        // ev 0 and 1 take the first branch, and every other value takes the other. ev 1 and 3 mark
-        // encoder changes, so ev 4 or above draws a thin arc on the second branch.
-        var cw = ev <= 1;                       // encoder right = CW, left = CCW
-        var green = ev == 1 || ev == 3;         // encoder changes
+        // ev 0 and 1 take the first branch, and every other value takes the other. ev 1 and 3 are
+        // fast steps, so ev 4 or above draws a thin arc on the second branch.
+        var left = ev <= 1;                     // encoder right = CW, left = CCW
+        var fast = ev == 1 || ev == 3;          // fast steps
         // The real SVG rings are drawn ~3.2 px beyond the control radius, so the
         // encoder arc rides the real ring.
         var spotR = (control.R + 3.2) * KnobScale(control);         // the outer device's dashed ring
@@ -370,10 +370,10 @@ public sealed class PanelView : UserControl
                                              : spotR + 2.2;         // just outside the device's own ring
         var cx = control.Cx;
         var cy = control.Cy;
-        var startDeg = cw ? 30d : 150d;         // start well clear of the split/pointer
+        var startDeg = left ? 30d : 150d;         // start well clear of the split/pointer
         // For ev <= 1 the arc runs from 30° to -170°, toward falling angles. On this y-down canvas
         // that turns counterclockwise on screen, which matches the SweepDirection chosen below.
-        var endDeg = cw ? startDeg - 200d : startDeg + 200d;   // 200° sweep
+        var endDeg = left ? startDeg - 200d : startDeg + 200d;   // 200° sweep
         Point At(double deg)
         {
             var r = deg * Math.PI / 180.0;
@@ -386,7 +386,7 @@ public sealed class PanelView : UserControl
             // The sweep is 200°, more than half a circle, so isLargeArc must be true. Otherwise
             // WPF would draw the 160° arc between the same two points.
             g.ArcTo(At(endDeg), new Size(radius, radius), 0, true,
-                cw ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
+                left ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
                 true, false);
         }
         // Freezing makes the geometry immutable, which lets WPF render it without change tracking.
@@ -396,8 +396,8 @@ public sealed class PanelView : UserControl
         {
             Data = geo,
             Stroke = stroke,
-            // encoder changes are drawn thicker
-            StrokeThickness = green ? 1.4 : 1,
+            // fast steps are drawn thicker
+            StrokeThickness = fast ? 1.4 : 1,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
             Opacity = 1.0
@@ -407,12 +407,12 @@ public sealed class PanelView : UserControl
         var phi = endDeg * Math.PI / 180.0;
         // This is the derivative of (cos, sin) along the travel direction. For falling angles it
         // is (sin, -cos), so the head points the way the arc is drawn.
-        var dir = cw
+        var dir = left
             ? new Vector(Math.Sin(phi), -Math.Cos(phi))
             : new Vector(-Math.Sin(phi), Math.Cos(phi));
         // The head scales with the ring, clamped to 0.7..1.15. At radius 12 the factor is 1,
         // giving 4.2 or 4.8. At radius 6 the factor clamps to 0.7, giving 2.94 for a plain arc.
-        var headLen = (green ? 4.8 : 4.2) * Math.Clamp(radius / 12.0, 0.7, 1.15);
+        var headLen = (fast ? 4.8 : 4.2) * Math.Clamp(radius / 12.0, 0.7, 1.15);
         var headHalf = headLen * 0.55;
         var baseC = tip - dir * headLen;
         var perp = new Vector(-dir.Y, dir.X);

@@ -144,7 +144,7 @@ namespace TorveRia
 
             // —— 航班投影（按航速航向外推至当前时刻，最多外推 120 秒）——
             var raw = FlightRadarData.Snapshot(lat0, lon0);
-            var list = new List<(FlightInfo f, double lat, double lon, double x, double az)>();
+            var list = new List<(FlightInfo f, double lat, double lon, double dist, double az)>();
             foreach (var fp in raw)
             {
                 double la = fp.Lat, lo = fp.Lon;
@@ -163,17 +163,17 @@ namespace TorveRia
                     lo = lo + advKm * System.Math.Sin(hr) / (111.32 * System.Math.Cos(lat0 * System.Math.PI / 180.0));
                 }
                 var (pe, pn) = Project(la, lo, lat0, lon0);
-                double xx = System.Math.Sqrt(pe * pe + pn * pn);
+                double dist = System.Math.Sqrt(pe * pe + pn * pn);
                 // Flights beyond R after extrapolation are dropped, so the flight count covers
                 // only aircraft inside the outer ring.
-                if (xx > R) continue;
+                if (dist > R) continue;
                 // Bearing is atan2(east, north), clockwise from north and normalised to 0–360.
                 double az = (System.Math.Atan2(pe, pn) * 180.0 / System.Math.PI + 360) % 360;
-                list.Add((fp, la, lo, xx, az));
+                list.Add((fp, la, lo, dist, az));
             }
             // Index 0 must be the nearest flight. The amber highlight, the five detailed tags and
             // the side panel all rely on this order.
-            list.Sort((a, b) => a.x.CompareTo(b.x));
+            list.Sort((a, b) => a.dist.CompareTo(b.dist));
             UpdateTrails(list, now);
 
             // 无跟踪航班 → 空域待命提示
@@ -209,8 +209,8 @@ namespace TorveRia
             // positions, and each placed rect blocks later ones.
             for (int i = 0; i < list.Count; i++)
             {
-                var (tp, th, ts, tsh, tw, th2) = MakeTagTexts(list[i].f, i == 0, u, i < 5);
-                var rect = PlaceTag(pts[i].Item1, pts[i].Item2, cx, cy, tw, th2, u, W, H, placed, reserved);
+                var (tp, th, ts, tsh, tagW, tagH) = MakeTagTexts(list[i].f, i == 0, u, i < 5);
+                var rect = PlaceTag(pts[i].Item1, pts[i].Item2, cx, cy, tagW, tagH, u, W, H, placed, reserved);
                 placed.Add(rect);
                 tagInfo.Add((tp, th, ts, tsh, rect, i));
             }
@@ -314,7 +314,7 @@ namespace TorveRia
                 // Within ±0.5 m/s counts as level. A descent keeps its minus sign from the value
                 // itself.
                 if (f.f.VertMs is double v) rows.Add((Loc.L("升降", "Vertical"), System.Math.Abs(v) < 0.5 ? Loc.L("平飞", "Level") : (v > 0 ? Loc.L($"爬升 +{v:0.0} m/s", $"Climb +{v:0.0} m/s") : Loc.L($"下降 {v:0.0} m/s", $"Descent {v:0.0} m/s"))));
-                rows.Add((Loc.L("距离", "Distance"), $"{f.x.ToString("#,##0", NumFmt)} km · " + Loc.L("方位", "brg") + $" {f.az:000}°"));
+                rows.Add((Loc.L("距离", "Distance"), $"{f.dist.ToString("#,##0", NumFmt)} km · " + Loc.L("方位", "brg") + $" {f.az:000}°"));
                 double rowY = dy + u * 13.5;
                 foreach (var (k, val) in rows)
                 {
@@ -336,10 +336,10 @@ namespace TorveRia
             FlightInfo f, bool nearest, double u, bool full)
         {
             // The halo brush is black at alpha 150, so the four offset copies form a dark outline.
-            var white = BrA(150, System.Windows.Media.Color.FromRgb(0, 0, 0));
+            var haloBrush = BrA(150, System.Windows.Media.Color.FromRgb(0, 0, 0));
             double primarySize = full ? u * 1.8 : u * 1.6;
             var primary = FT(f.DisplayName, "Segoe UI", FontWeights.Bold, primarySize, nearest ? Br(AmberC) : Br(InkC));
-            var halo = FT(f.DisplayName, "Segoe UI", FontWeights.Bold, primarySize, white);
+            var halo = FT(f.DisplayName, "Segoe UI", FontWeights.Bold, primarySize, haloBrush);
             string detail = "";
             if (full)
             {
@@ -354,7 +354,7 @@ namespace TorveRia
             // Tags for flights beyond the first five always have a null sub, so they are a single
             // line.
             FormattedText sub = detail.Length > 0 ? FT(detail, "Microsoft YaHei UI", FontWeights.Normal, u * 1.55, nearest ? Br(Color.FromRgb(214, 200, 150)) : Br(DimC)) : null;
-            FormattedText subH = detail.Length > 0 ? FT(detail, "Microsoft YaHei UI", FontWeights.Normal, u * 1.55, white) : null;
+            FormattedText subH = detail.Length > 0 ? FT(detail, "Microsoft YaHei UI", FontWeights.Normal, u * 1.55, haloBrush) : null;
             // The 0.9·u padding matches the 0.45·u text inset on each side used when drawing.
             double w = System.Math.Max(primary.Width, sub?.Width ?? 0) + u * 0.9;
             double h = primary.Height + (sub != null ? sub.Height + u * 0.15 : 0) + u * 0.55;
@@ -440,7 +440,7 @@ namespace TorveRia
             => ((lon - lon0) * 111.32 * System.Math.Cos(lat0 * System.Math.PI / 180.0), (lat - lat0) * 110.57);
 
         /// <summary>追加新尾迹点 + 清理失效航班。</summary>
-        private void UpdateTrails(List<(FlightInfo f, double lat, double lon, double x, double az)> plotted, System.DateTimeOffset now)
+        private void UpdateTrails(List<(FlightInfo f, double lat, double lon, double dist, double az)> plotted, System.DateTimeOffset now)
         {
             var alive = new HashSet<string>();
             foreach (var p in plotted)

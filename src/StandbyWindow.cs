@@ -275,22 +275,22 @@ namespace TorveRia
             var sub = new SolidColorBrush(Color.FromRgb(0xD8, 0xD8, 0xDE));
             var faint = new SolidColorBrush(Color.FromRgb(0x9A, 0x9A, 0xA2));
             var segoe = new System.Windows.Media.FontFamily("Segoe UI");
-            var wang = new System.Windows.Media.FontFamily("Microsoft YaHei UI");
+            var cjk = new System.Windows.Media.FontFamily("Microsoft YaHei UI");
 
             // 顶部城市框(宽度跟内容走)
-            var cityT = new TextBlock { FontFamily = wang, FontSize = Math.Min(64, hh * 0.046), FontWeight = FontWeights.SemiBold, Foreground = ink, VerticalAlignment = VerticalAlignment.Center };
+            var cityT = new TextBlock { FontFamily = cjk, FontSize = Math.Min(64, hh * 0.046), FontWeight = FontWeights.SemiBold, Foreground = ink, VerticalAlignment = VerticalAlignment.Center };
             var iconHost = new ContentControl { Width = Math.Min(150, hh * 0.105), Height = Math.Min(150, hh * 0.105), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(hh * 0.02, 0, 0, 0) };
             var cityBar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             cityBar.Children.Add(cityT); cityBar.Children.Add(iconHost);
 
             // 中部天气区
             var tempT = new TextBlock { FontFamily = segoe, FontSize = System.Math.Min(430, hh * 0.29), FontWeight = FontWeights.Light, Foreground = ink, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, LineHeight = System.Math.Min(430, hh * 0.29) };
-            var condT = new TextBlock { FontFamily = wang, FontSize = Math.Min(54, hh * 0.038), Foreground = sub, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            var hlT = new TextBlock { FontFamily = wang, FontSize = Math.Min(44, hh * 0.031), Foreground = sub, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, hh * 0.008, 0, 0) };
+            var condT = new TextBlock { FontFamily = cjk, FontSize = Math.Min(54, hh * 0.038), Foreground = sub, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var hlT = new TextBlock { FontFamily = cjk, FontSize = Math.Min(44, hh * 0.031), Foreground = sub, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, hh * 0.008, 0, 0) };
 
             // 底部逐小时条
             var strip = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, hh * 0.045, 0, 0) };
-            var statusT = new TextBlock { FontFamily = wang, FontSize = Math.Min(34, hh * 0.024), Foreground = faint, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, hh * 0.02, 0, 0), Text = Loc.L("正在获取天气…", "Loading weather…") };
+            var statusT = new TextBlock { FontFamily = cjk, FontSize = Math.Min(34, hh * 0.024), Foreground = faint, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, hh * 0.02, 0, 0), Text = Loc.L("正在获取天气…", "Loading weather…") };
 
             var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             body.Children.Add(cityBar); body.Children.Add(tempT); body.Children.Add(condT); body.Children.Add(hlT); body.Children.Add(strip); body.Children.Add(statusT);

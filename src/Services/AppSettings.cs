@@ -62,22 +62,22 @@ public static class AppSettings
                         changed = true;
                     }
                 }
-                if (old["checkDone"] is JsonObject OldCheck)
+                if (old["checkDone"] is JsonObject oldCheck)
                 {
-                    if (cur["checkDone"] is not JsonObject NewCheck)
-                        cur["checkDone"] = NewCheck = new JsonObject();
-                    foreach (var kv in OldCheck)
+                    if (cur["checkDone"] is not JsonObject newCheck)
+                        cur["checkDone"] = newCheck = new JsonObject();
+                    foreach (var kv in oldCheck)
                     {
                         // Entries that aren't arrays are ignored. Per unit the old list wins only
                         // when strictly longer: 3 new items against 5 old takes the old 5; equal
                         // counts keep the new list.
-                        if (kv.Value is not JsonArray OldArr) continue;
+                        if (kv.Value is not JsonArray oldArr) continue;
                         // 新位置没这型号 → 补进去。新位置有 → 比条目数，更多那份
                         // 留新位置。
-                        if (!NewCheck.TryGetPropertyValue(kv.Key, out var curv)
-                            || curv is not JsonArray CurArr || CurArr.Count < OldArr.Count)
+                        if (!newCheck.TryGetPropertyValue(kv.Key, out var curv)
+                            || curv is not JsonArray curArr || curArr.Count < oldArr.Count)
                         {
-                            NewCheck[kv.Key] = OldArr.DeepClone();
+                            newCheck[kv.Key] = oldArr.DeepClone();
                             changed = true;
                         }
                     }

@@ -61,7 +61,7 @@ public sealed class SelfCheckTracker
     }
 
     /// <summary>会话中已完成项快照</summary>
-    public IReadOnlyList<(string Module, string Device, string Kind)> DoneSnapshot(string groupKey)
+    public IReadOnlyList<(string Module, string Device, string Dir)> DoneSnapshot(string groupKey)
         => _byGroup.TryGetValue(groupKey, out var s) ? s.Done.ToList() : Array.Empty<(string, string, string)>();
 
     /// <summary>恢复已完成标记。

@@ -520,8 +520,8 @@ public sealed class XPlaneBackend : ISimBackend
     /// <summary>按路径关键词把 X-Plane .acf 分类为 g1000 或 generic。
     /// 路径含 Entegra/Analog 时判为 generic；未命中关键词的机型可由
     /// <see cref="ScanXpAcfForG1000"/> 再扫描文件内容。</summary>
-    /// <returns>(g1000, displayName)——g1000 为 "g1000" 或 "generic"</returns>
-    public static (string G1000, string DisplayName) ClassifyXpAircraft(string acfPath)
+    /// <returns>(profile, displayName)——profile 为 "g1000" 或 "generic"</returns>
+    public static (string Profile, string DisplayName) ClassifyXpAircraft(string acfPath)
     {
         bool Has(string k) => acfPath.Contains(k, StringComparison.OrdinalIgnoreCase);
         // 显示名取 .acf 所在目录名。
@@ -678,22 +678,22 @@ public sealed class XPlaneBackend : ISimBackend
             }
             var u = ExtractUserAircraft(text);
             if (u == null) return 0; // 加载中
-            var (g1000, name) = ClassifyXpAircraft(u);
+            var (profile, name) = ClassifyXpAircraft(u);
             bool scanned = false;
             // 路径未命中且非 Entegra/Analog 时，扫描 .acf 文件内容。
-            if (g1000 == "generic" &&
+            if (profile == "generic" &&
                 !u.Contains("Entegra", StringComparison.OrdinalIgnoreCase) &&
                 !u.Contains("Analog", StringComparison.OrdinalIgnoreCase) &&
                 _logPath != null && ScanXpAcfForG1000(u, Path.GetDirectoryName(_logPath)!))
             {
-                g1000 = "g1000";
+                profile = "g1000";
                 scanned = true;
             }
-            var acId = "xp:" + g1000 + ":" + name;
+            var acId = "xp:" + profile + ":" + name;
             // Same aircraft as before: no event and no log line.
             if (acId == _lastAircraftId) return 0;
             _lastAircraftId = acId;
-            Log?.Invoke($"X-Plane 机型识别（Log.txt）：{name} → {(g1000 == "g1000" ? "G1000" : "通用")}配置{(scanned ? "（含文件扫描）" : "")}");
+            Log?.Invoke($"X-Plane 机型识别（Log.txt）：{name} → {(profile == "g1000" ? "G1000" : "通用")}配置{(scanned ? "（含文件扫描）" : "")}");
             AircraftChanged?.Invoke(acId);
             return 1;
         }
