@@ -396,7 +396,7 @@ namespace TorveRia
             var unknowns = new List<(nint h, string title, string proc)>();
             foreach (var p in popouts)
             {
-                bool xp = p.proc.Equals("X-Plane", StringComparison.OrdinalIgnoreCase);
+                bool xp = IsXpPopout(p);
                 string role = p.title.Contains("PFD", StringComparison.OrdinalIgnoreCase) ? "PFD"
                             : p.title.Contains("MFD", StringComparison.OrdinalIgnoreCase) ? "MFD"
                             : xp && p.title.Contains("pilot-", StringComparison.OrdinalIgnoreCase) ? "PFD"
